@@ -149,7 +149,7 @@ namespace VelraNia
 
             bool on = look.AuraOn;
             var aura = look.Aura;
-            bool emitArcs = on && (aura == AuraType.Arcs || aura == AuraType.Storm);
+            bool emitArcs = on && (aura == AuraType.Lightning || aura == AuraType.Storm);
             bool emitFlame = on && (aura == AuraType.Flames || aura == AuraType.Storm);
             bool emitSmoke = on && aura == AuraType.VoidSmoke;
             bool emitMotes = on && aura == AuraType.Particles;

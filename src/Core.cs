@@ -5,6 +5,9 @@ using System.Linq;
 using MelonLoader;
 using HarmonyLib;
 
+[assembly: MelonInfo(typeof(VelraNia.Core), "VelraNia", "1.2", "Tobren")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace VelraNia
 {
     /// <summary>

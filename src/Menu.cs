@@ -466,7 +466,7 @@ namespace VelraNia
             // Palette.Colors, SizeNames and StrengthNames are indexed directly by the stored
             // indices, which must stay in range.
             Stat(c, 0f, "AURA", L.AuraOn ? Name(L.Aura) : "OFF", Palette.Colors[L.ColorIndex].name + " / " + PartsName(L.Parts));
-            Stat(c, 196f, "MODE", Modes.Mode == WorldMode.Normal ? "OFF" : ModeName(Modes.Mode), Modes.Mode == WorldMode.Normal ? "Pick one in Modes" : "Running");
+            Stat(c, 196f, "MODE", Modes.Mode == WorldMode.None ? "OFF" : ModeName(Modes.Mode), Modes.Mode == WorldMode.None ? "Pick one in Modes" : "Running");
             Stat(c, 392f, "BODY", Powers.SizeNames[Powers.SizeIndex], Powers.IsOwner ? (Powers.Immortal ? "Immortal / " : "") + Powers.StrengthNames[Powers.StrengthIndex] + " strength" : Powers.Sizes[Powers.SizeIndex] + "x size");
             Stat(c, 588f, "LOBBY", Core.Online ? Core.Players + " PLAYERS" : "SOLO", Core.Online ? "Fusion" : "Not in a lobby");
 
@@ -673,8 +673,8 @@ namespace VelraNia
                 // 23. The icon is centred at x 74 with its bottom at y 54.
                 float k = Mathf.Lerp(14f, 44f, Mathf.InverseLerp(0.35f, 2.5f, Powers.Sizes[i]));
                 Img(b.rt, 74f - k / 2f, 54f - k, k, k, on ? A : Sub, Icon("body"), 0);
-                var n = Txt(b.rt, Powers.SizeNames[i].ToUpperInvariant(), 0, 58, 148, 20, 13f, on ? TxtC : Sub, TextAlignmentOptions.Center, true);
-                n.characterSpacing = 3f;
+                var sn = Txt(b.rt, Powers.SizeNames[i].ToUpperInvariant(), 0, 58, 148, 20, 13f, on ? TxtC : Sub, TextAlignmentOptions.Center, true);
+                sn.characterSpacing = 3f;
                 Txt(b.rt, Powers.Sizes[i] + "x", 0, 76, 148, 16, 11f, on ? A : Dim, TextAlignmentOptions.Center, true);
             }
             Txt(c, Powers.SizeError != "" ? Powers.SizeError : "Scales your whole avatar evenly. Fusion players see your new size too.", 0, 130, 772f, 22f, 13f, Powers.SizeError != "" ? Red : Dim, TextAlignmentOptions.Left);
@@ -1047,12 +1047,12 @@ namespace VelraNia
         /// </summary>
         private static readonly (AuraType a, string d, string badge)[] AuraList =
         {
-            (AuraType.Electric, "Arcs crawl over your body", "HOT"),
-            (AuraType.Fire, "Fire from hands and feet", "NEW"),
+            (AuraType.Lightning, "Arcs crawl over your body", "HOT"),
+            (AuraType.Flames, "Fire from hands and feet", "NEW"),
             (AuraType.GlowRing, "A floating ring at your hips", ""),
-            (AuraType.Dreamy, "Slow sparks drifting up", ""),
+            (AuraType.Particles, "Slow sparks drifting up", ""),
             (AuraType.VoidSmoke, "Dark smoke trailing you", ""),
-            (AuraType.ElectricFire, "Lightning + flames, heavy", "MAX"),
+            (AuraType.Storm, "Lightning + flames, heavy", "MAX"),
         };
     }
 }
