@@ -1,0 +1,374 @@
+// The game's part, played for the mod on the stand-ins: loads it the way MelonLoader does (the
+// assembly's MelonInfo attribute names the class it creates), builds a level and the local
+// player's rig, runs frames, moves the hands and presses the controllers, and prints what the
+// player would see and hear, read from the objects the mod created. The lobby's part is in
+// Lobby.cs and runs only with --fusion, so that LabFusion stays unloaded in singleplayer.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BoneLib.BoneMenu;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Combat;
+using Il2CppTMPro;
+using MelonLoader;
+using UnityEngine;
+using UnityEngine.UI;
+using VelraNia;
+using Object = UnityEngine.Object;
+
+namespace Example
+{
+    public sealed class Host
+    {
+        public const float FrameTime = 1f / 90f;
+        private static readonly Vector3 LeftRest = new Vector3(-0.2f, 0.95f, 0.25f), RightRest = new Vector3(0.2f, 0.95f, 0.25f);
+
+        public readonly bool Fusion;
+        public readonly MelonMod Mod;
+        public readonly GameObject Rig;
+        /// <summary>What the local player punches.</summary>
+        public readonly ImpactProperties PunchBag;
+        private readonly RigManager rigManager;
+        private readonly Transform head, leftHand, rightHand;
+        private readonly BaseController leftController, rightController;
+        private readonly Player_Health health;
+        private readonly TriggerRefProxy fist;
+        private readonly List<Rigidbody> props = new List<Rigidbody>();
+
+        public Host(bool fusion)
+        {
+            Fusion = fusion;
+            Time.fixedDeltaTime = FrameTime;
+            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
+            floor.center = new Vector3(0f, -0.5f, 0f);
+            floor.size = new Vector3(100f, 1f, 100f);
+            PunchBag = new GameObject("PunchBag").AddComponent<ImpactProperties>();
+
+            Rig = new GameObject("RigManager");
+            rigManager = Rig.AddComponent<RigManager>();
+            health = Rig.AddComponent<Player_Health>();
+            rigManager.health = health;
+            rigManager.avatar = NewAvatar(1.76f);
+            head = Part("Head", new Vector3(0f, 1.65f, 0f)).transform;
+            leftHand = Part("LeftHand", LeftRest).transform;
+            rightHand = Part("RightHand", RightRest).transform;
+            fist = rightHand.gameObject.AddComponent<TriggerRefProxy>();
+            fist.root = Rig;
+            leftController = Part("LeftController", LeftRest).AddComponent<BaseController>();
+            rightController = Part("RightController", RightRest).AddComponent<BaseController>();
+            var body = Part("Body", Vector3.zero);
+            body.AddComponent<Rigidbody>().mass = 80f;
+            var box = body.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, 0.9f, 0f);
+            box.size = new Vector3(0.4f, 1.8f, 0.3f);
+
+            BoneLib.Player.RigManager = rigManager;
+            BoneLib.Player.Head = head;
+            BoneLib.Player.LeftHand = leftHand.gameObject.AddComponent<Hand>();
+            BoneLib.Player.RightHand = rightHand.gameObject.AddComponent<Hand>();
+            BoneLib.Player.LeftController = leftController;
+            BoneLib.Player.RightController = rightController;
+
+            // In a lobby, Fusion is loaded before any mod starts.
+            if (fusion) Lobby.Open();
+            Mod = Load(Path.Combine(AppContext.BaseDirectory, "VelraNia.dll"));
+            Mod.OnInitializeMelon();
+        }
+
+        /// <summary>As MelonLoader does: the MelonInfo attribute names the class to create.</summary>
+        private static MelonMod Load(string path)
+        {
+            Assembly asm = Assembly.LoadFrom(path);
+            var info = asm.GetCustomAttribute<MelonInfoAttribute>();
+            if (info == null) throw new InvalidOperationException(path + " has no MelonInfo");
+            var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+            MelonLogger.Msg($"Loaded {info.Name} v{info.Version} by {info.Author}");
+            return mod;
+        }
+
+        private GameObject Part(string name, Vector3 position)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(Rig.transform, false);
+            go.transform.position = position;
+            return go;
+        }
+
+        private Avatar NewAvatar(float height)
+        {
+            var go = new GameObject("Avatar");
+            go.transform.SetParent(Rig.transform, false);
+            var a = go.AddComponent<Avatar>();
+            a.height = height;
+            return a;
+        }
+
+        public void Frame()
+        {
+            Time.Advance(FrameTime);
+            Mod.OnUpdate();
+            Mod.OnFixedUpdate();
+            leftController.primaryDown = rightController.primaryDown = false;
+        }
+
+        public void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) Frame();
+        }
+
+        /// <summary>
+        /// The right palm on the middle of the left forearm, trigger pressed for one frame and held
+        /// for the given seconds, then let go. The elbow sits 45% of the way from the hand to the
+        /// chest, 0.35 m below the head.
+        /// </summary>
+        public void Gesture(float holdSeconds)
+        {
+            Vector3 elbow = Vector3.Lerp(leftHand.position, head.position - Vector3.up * 0.35f, 0.45f);
+            rightHand.position = Vector3.Lerp(elbow, leftHand.position, 0.5f);
+            rightController.primaryDown = rightController.primaryHeld = true;
+            Frame();
+            Frames(Mathf.RoundToInt(holdSeconds / FrameTime));
+            rightController.primaryHeld = false;
+            rightHand.position = RightRest;
+            Frame();
+        }
+
+        internal static IEnumerable<GameObject> FindAll(string name)
+        {
+            return Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name);
+        }
+
+        private static GameObject Find(string name) { return FindAll(name).FirstOrDefault(); }
+
+        internal static T Child<T>(GameObject root, string name) where T : Component
+        {
+            var t = Descendants(root.transform, false).FirstOrDefault(x => x.name == name);
+            return t == null ? null : t.GetComponent<T>();
+        }
+
+        private static IEnumerable<Transform> Descendants(Transform t, bool activeOnly)
+        {
+            for (int i = 0; i < t.childCount; i++)
+            {
+                Transform c = t.GetChild(i);
+                if (activeOnly && !c.gameObject.activeSelf) continue;
+                yield return c;
+                foreach (var d in Descendants(c, activeOnly)) yield return d;
+            }
+        }
+
+        private static GameObject OpenMenu()
+        {
+            GameObject m = Find("Cymetor_Menu");
+            return m != null && m.activeSelf ? m : null;
+        }
+
+        /// <summary>The open menu's texts, in the order they stand in the panel.</summary>
+        private static IEnumerable<TMP_Text> MenuTexts(GameObject menu)
+        {
+            return Descendants(menu.transform, true).Select(t => t.GetComponent<TMP_Text>()).Where(t => t != null && t.text.Length > 0);
+        }
+
+        /// <summary>
+        /// Taps the panel point (x right, y down from its top-left, in the menu's units) with the
+        /// left fingertip: it hovers a third of a second in front, pushes in for a frame, then
+        /// pulls away.
+        /// </summary>
+        public string Touch(float x, float y)
+        {
+            GameObject menu = OpenMenu();
+            if (menu == null) return "menu closed\n";
+            Transform frame = Child<Transform>(menu, "frame");
+            for (int i = 0; i < 30; i++)
+            {
+                leftHand.position = frame.TransformPoint(new Vector3(x, -y, -100f));
+                Frame();
+            }
+            leftHand.position = frame.TransformPoint(new Vector3(x, -y, 0f));
+            Frame();
+            leftHand.position = LeftRest;
+            Frame();
+            return "";
+        }
+
+        /// <summary>Taps the nth button that holds a text reading text (case-insensitive).</summary>
+        public string Tap(string text, int n)
+        {
+            GameObject menu = OpenMenu();
+            if (menu == null) return "menu closed\n";
+            var buttons = MenuTexts(menu)
+                .Where(t => string.Equals(t.text, text, StringComparison.OrdinalIgnoreCase) && t.transform.parent.GetComponent<Image>() != null)
+                .Select(t => (RectTransform)t.transform.parent).ToList();
+            if (n < 1 || n > buttons.Count) return "no button " + text + "\n";
+            RectTransform b = buttons[n - 1];
+            Rect r = b.rect;
+            Transform frame = Child<Transform>(menu, "frame");
+            Vector3 p = frame.InverseTransformPoint(b.TransformPoint(new Vector3(r.x + r.width / 2f, r.y + r.height / 2f, 0f)));
+            return Touch(p.x, -p.y);
+        }
+
+        public string MenuText()
+        {
+            GameObject menu = OpenMenu();
+            if (menu == null) return "menu closed\n";
+            var sb = new StringBuilder();
+            foreach (var t in MenuTexts(menu)) sb.Append(t.text).Append('\n');
+            return sb.ToString();
+        }
+
+        public string PressBoneMenu(string label)
+        {
+            var pages = new List<Page> { Page.Root };
+            for (int i = 0; i < pages.Count; i++) pages.AddRange(pages[i].Pages);
+            var f = pages.SelectMany(p => p.Functions).FirstOrDefault(x => string.Equals(x.Name, label, StringComparison.OrdinalIgnoreCase));
+            if (f == null) return "no BoneMenu function " + label + "\n";
+            f.Callback();
+            Frame();
+            return "";
+        }
+
+        public Rigidbody AddProp(Vector3 at, float mass)
+        {
+            var go = new GameObject("Prop");
+            go.transform.position = at;
+            go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+            var rb = go.AddComponent<Rigidbody>();
+            rb.mass = mass;
+            props.Add(rb);
+            return rb;
+        }
+
+        public void SwitchAvatar(float height)
+        {
+            Object.Destroy(rigManager.avatar.gameObject);
+            rigManager.avatar = NewAvatar(height);
+            BoneLib.Hooking.OnSwitchAvatarPostfix?.Invoke(rigManager.avatar);
+            Frame();
+        }
+
+        /// <summary>
+        /// Unloads the level, taking its props along, and loads the next one, which is foggy.
+        /// </summary>
+        public void NextLevel()
+        {
+            BoneLib.Hooking.OnLevelUnloaded?.Invoke();
+            foreach (var rb in props) Object.Destroy(rb.gameObject);
+            props.Clear();
+            RenderSettings.fog = true;
+            RenderSettings.fogMode = FogMode.ExponentialSquared;
+            RenderSettings.fogColor = new Color(0.5f, 0.5f, 0.5f);
+            RenderSettings.fogDensity = 0.02f;
+            Frame();
+        }
+
+        /// <summary>The local player's fist hits the punch bag with a melee attack.</summary>
+        public float Punch(float damage)
+        {
+            PunchBag.ReceiveAttack(new Attack { damage = damage, attackType = AttackType.Blunt, proxy = fist });
+            return PunchBag.lastDamage;
+        }
+
+        private static string F(float v) { return v.ToString("0.##", CultureInfo.InvariantCulture); }
+
+        private static string Hex(Color c)
+        {
+            int B(float v) => Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
+            return $"#{B(c.r):X2}{B(c.g):X2}{B(c.b):X2}";
+        }
+
+        internal static int On(GameObject root, string prefix)
+        {
+            return root == null ? 0 : Descendants(root.transform, false).Count(t => t.name.StartsWith(prefix) && t.GetComponent<LineRenderer>().enabled);
+        }
+
+        /// <summary>What the player sees and hears, one line a part.</summary>
+        public string State()
+        {
+            var sb = new StringBuilder();
+            LookState l = Core.Look;
+            GameObject menu = OpenMenu();
+            sb.Append("menu: ").Append(menu != null ? "open " + Menu.Page : "closed").Append('\n');
+            string color = l.ColorIndex < Palette.Colors.Length ? Palette.Colors[l.ColorIndex].name : l.ColorIndex.ToString();
+            sb.Append($"look: aura={l.Aura} on={l.AuraOn} color={color} intensity={F(l.Intensity)} parts={l.Parts} beat={l.BeatPulse} effects={l.Effects.ToString().Replace(" ", "")} name={l.Name}\n");
+
+            GameObject fx = Find("Cymetor_LocalFx");
+            AudioSource boombox = fx == null ? null : Child<AudioSource>(fx, "boombox");
+            Track t = Music.CurrentTrack;
+            sb.Append($"music: tracks={Music.Tracks.Count} current={(t != null ? t.Title : "-")} playing={boombox != null && boombox.isPlaying} time={F(boombox != null ? boombox.time : 0f)} volume={F(boombox != null ? boombox.volume : l.Volume)} boombox={l.Boombox} range={F(l.Range)}\n");
+
+            GameObject modes = Find("Cymetor_Modes");
+            Light red = modes == null ? null : Child<Light>(modes, "redLight");
+            sb.Append($"mode: mode={Modes.Mode} fog={RenderSettings.fog} fogColor={Hex(RenderSettings.fogColor)} timeScale={F(Time.timeScale)} lasers={On(modes, "laser")} cubes={On(modes, "cube")} redLight={red != null && red.enabled}\n");
+
+            if (fx != null)
+            {
+                var systems = Descendants(fx.transform, false).Select(x => x.GetComponent<ParticleSystem>()).Where(p => p != null && p.particleCount > 0).ToList();
+                Light light = Child<Light>(fx, "auraLight");
+                sb.Append($"fx: arcs={On(fx, "arc")} particles={systems.Sum(p => p.particleCount)} systems={string.Join(",", systems.Select(p => p.name))} light={(light.enabled ? Hex(light.color) : "off")} ring={On(fx, "ring")} halo={On(fx, "halo")} wings={On(fx, "wing")} trails={Child<TrailRenderer>(fx, "trailL").emitting}\n");
+            }
+
+            GameObject drop = Find("Cymetor_Drop");
+            Light flash = drop == null ? null : Child<Light>(drop, "flash");
+            sb.Append($"drop: count={Drop.Count} rings={On(drop, "ring")} bolts={On(drop, "bolt")} flash={flash != null && flash.enabled}\n");
+            sb.Append($"size: name={Powers.SizeNames[Powers.SizeIndex]} override={(Fusion ? Lobby.HeightOverride() : "none")} error={Powers.SizeError}\n");
+            sb.Append($"health: {F(health.curr_Health)} mode={health.healthMode}\n");
+            sb.Append($"haptics: left={leftController.haptor.Taps} right={rightController.haptor.Taps}\n");
+            AudioSource sfx = menu == null ? Find("Cymetor_Menu")?.GetComponent<AudioSource>() : menu.GetComponent<AudioSource>();
+            sb.Append("sound: ").Append(sfx != null && sfx.lastOneShot != null ? sfx.lastOneShot.name : "none").Append('\n');
+            return sb.ToString();
+        }
+
+        private static int Int(string[] a, int i) { return i < a.Length ? int.Parse(a[i], CultureInfo.InvariantCulture) : throw new FormatException(); }
+        private static float Float(string[] a, int i) { return i < a.Length ? float.Parse(a[i], CultureInfo.InvariantCulture) : throw new FormatException(); }
+
+        /// <summary>Runs one command line; null means quit.</summary>
+        public string Execute(string line)
+        {
+            string[] a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return "";
+            string rest = string.Join(" ", a.Skip(1));
+            try
+            {
+                switch (a[0].ToLowerInvariant())
+                {
+                    case "frames": Frames(Int(a, 1)); return "";
+                    case "bonemenu": return PressBoneMenu(rest);
+                    case "gesture": Gesture(0f); return "";
+                    case "hold": Gesture(Float(a, 1)); return "";
+                    case "tap":
+                        if (a.Length > 2 && int.TryParse(a[a.Length - 1], out int n)) return Tap(string.Join(" ", a.Skip(1).Take(a.Length - 2)), n);
+                        return a.Length > 1 ? Tap(rest, 1) : throw new FormatException();
+                    case "touch": return Touch(Float(a, 1), Float(a, 2));
+                    case "menu": return MenuText();
+                    case "state": return State();
+                    case "prop":
+                        Rigidbody rb = AddProp(new Vector3(Float(a, 1), Float(a, 2), Float(a, 3)), a.Length > 4 ? Float(a, 4) : 1f);
+                        return $"prop {props.Count} at {rb.transform.position}\n";
+                    case "props":
+                        return string.Concat(props.Select((p, i) => $"prop {i + 1}: position {p.transform.position} velocity {p.velocity}\n"));
+                    case "avatar": SwitchAvatar(Float(a, 1)); return "";
+                    case "level": NextLevel(); return "";
+                    case "damage":
+                        health.TAKEDAMAGE(Float(a, 1));
+                        return "health: " + F(health.curr_Health) + "\n";
+                    case "punch": return "landed: " + F(Punch(Float(a, 1))) + "\n";
+                    case "peer":
+                    case "peers":
+                    case "sent":
+                    case "offline":
+                        return Fusion ? Lobby.Execute(a) : a[0] + " needs --fusion\n";
+                    case "quit": return null;
+                    default: return "unknown command: " + a[0] + "\n";
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
+            {
+                return "bad argument: " + line + "\n";
+            }
+        }
+    }
+}
