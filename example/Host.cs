@@ -173,42 +173,96 @@ namespace Example
             return Descendants(menu.transform, true).Select(t => t.GetComponent<TMP_Text>()).Where(t => t != null && t.text.Length > 0);
         }
 
+        private static Transform PanelFrame() { return Child<Transform>(Find("Cymetor_Menu"), "frame"); }
+
         /// <summary>
-        /// Taps the panel point (x right, y down from its top-left, in the menu's units) with the
-        /// left fingertip: it hovers a third of a second in front, pushes in for a frame, then
-        /// pulls away.
+        /// The nth button that holds a text reading text (case-insensitive), or null. Where
+        /// several panels hold it, the buttons are those that light up under a hovering fingertip,
+        /// as a player sees them.
+        /// </summary>
+        public RectTransform Button(string text, int n)
+        {
+            GameObject menu = OpenMenu();
+            if (menu == null) return null;
+            Settle();
+            var panels = MenuTexts(menu)
+                .Where(t => string.Equals(t.text, text, StringComparison.OrdinalIgnoreCase) && t.transform.parent.GetComponent<Image>() != null)
+                .Select(t => (RectTransform)t.transform.parent).ToList();
+            if (panels.Count > 1) panels = panels.Where(Lights).ToList();
+            RestHands();
+            return n >= 1 && n <= panels.Count ? panels[n - 1] : null;
+        }
+
+        private bool Lights(RectTransform panel)
+        {
+            Image image = panel.GetComponent<Image>();
+            Color rest = image.color;
+            Vector2 p = PanelPoint(panel);
+            Fingertip(p.x, p.y, -100f);
+            Frame();
+            return image.color != rest;
+        }
+
+        /// <summary>Runs frames until the panel has finished popping in and stands still.</summary>
+        private void Settle()
+        {
+            for (int i = 0; i < 60; i++)
+            {
+                Vector3 corner = PanelFrame().TransformPoint(new Vector3(Menu.W, -Menu.H, 0f));
+                Frame();
+                if ((PanelFrame().TransformPoint(new Vector3(Menu.W, -Menu.H, 0f)) - corner).sqrMagnitude < 1e-10f) return;
+            }
+        }
+
+        /// <summary>The middle of a button on the panel: x right and y down from its top-left.</summary>
+        public Vector2 PanelPoint(RectTransform button)
+        {
+            Rect r = button.rect;
+            Vector3 p = PanelFrame().InverseTransformPoint(button.TransformPoint(new Vector3(r.x + r.width / 2f, r.y + r.height / 2f, 0f)));
+            return new Vector2(p.x, -p.y);
+        }
+
+        /// <summary>
+        /// The left fingertip at the panel point (x right, y down from its top-left, in the menu's
+        /// units), z units behind the panel; a negative z is in front of it.
+        /// </summary>
+        public void Fingertip(float x, float y, float z)
+        {
+            leftHand.position = PanelFrame().TransformPoint(new Vector3(x, -y, z));
+        }
+
+        public void RestHands()
+        {
+            leftHand.position = LeftRest;
+            rightHand.position = RightRest;
+        }
+
+        /// <summary>
+        /// Taps the panel point with the left fingertip: it hovers a third of a second in front,
+        /// pushes in for a frame, then pulls away.
         /// </summary>
         public string Touch(float x, float y)
         {
-            GameObject menu = OpenMenu();
-            if (menu == null) return "menu closed\n";
-            Transform frame = Child<Transform>(menu, "frame");
+            if (OpenMenu() == null) return "menu closed\n";
             for (int i = 0; i < 30; i++)
             {
-                leftHand.position = frame.TransformPoint(new Vector3(x, -y, -100f));
+                Fingertip(x, y, -100f);
                 Frame();
             }
-            leftHand.position = frame.TransformPoint(new Vector3(x, -y, 0f));
+            Fingertip(x, y, 0f);
             Frame();
-            leftHand.position = LeftRest;
+            RestHands();
             Frame();
             return "";
         }
 
-        /// <summary>Taps the nth button that holds a text reading text (case-insensitive).</summary>
         public string Tap(string text, int n)
         {
-            GameObject menu = OpenMenu();
-            if (menu == null) return "menu closed\n";
-            var buttons = MenuTexts(menu)
-                .Where(t => string.Equals(t.text, text, StringComparison.OrdinalIgnoreCase) && t.transform.parent.GetComponent<Image>() != null)
-                .Select(t => (RectTransform)t.transform.parent).ToList();
-            if (n < 1 || n > buttons.Count) return "no button " + text + "\n";
-            RectTransform b = buttons[n - 1];
-            Rect r = b.rect;
-            Transform frame = Child<Transform>(menu, "frame");
-            Vector3 p = frame.InverseTransformPoint(b.TransformPoint(new Vector3(r.x + r.width / 2f, r.y + r.height / 2f, 0f)));
-            return Touch(p.x, -p.y);
+            if (OpenMenu() == null) return "menu closed\n";
+            RectTransform b = Button(text, n);
+            if (b == null) return "no button " + text + "\n";
+            Vector2 p = PanelPoint(b);
+            return Touch(p.x, p.y);
         }
 
         public string MenuText()
@@ -260,7 +314,7 @@ namespace Example
             props.Clear();
             RenderSettings.fog = true;
             RenderSettings.fogMode = FogMode.ExponentialSquared;
-            RenderSettings.fogColor = new Color(0.5f, 0.5f, 0.5f);
+            RenderSettings.fogColor = new Color(0.4f, 0.45f, 0.5f);
             RenderSettings.fogDensity = 0.02f;
             Frame();
         }
@@ -285,6 +339,12 @@ namespace Example
             return root == null ? 0 : Descendants(root.transform, false).Count(t => t.name.StartsWith(prefix) && t.GetComponent<LineRenderer>().enabled);
         }
 
+        /// <summary>The particle systems below root that have particles alive.</summary>
+        internal static List<ParticleSystem> LiveSystems(GameObject root)
+        {
+            return Descendants(root.transform, false).Select(x => x.GetComponent<ParticleSystem>()).Where(p => p != null && p.particleCount > 0).ToList();
+        }
+
         /// <summary>What the player sees and hears, one line a part.</summary>
         public string State()
         {
@@ -306,7 +366,7 @@ namespace Example
 
             if (fx != null)
             {
-                var systems = Descendants(fx.transform, false).Select(x => x.GetComponent<ParticleSystem>()).Where(p => p != null && p.particleCount > 0).ToList();
+                var systems = LiveSystems(fx);
                 Light light = Child<Light>(fx, "auraLight");
                 sb.Append($"fx: arcs={On(fx, "arc")} particles={systems.Sum(p => p.particleCount)} systems={string.Join(",", systems.Select(p => p.name))} light={(light.enabled ? Hex(light.color) : "off")} ring={On(fx, "ring")} halo={On(fx, "halo")} wings={On(fx, "wing")} trails={Child<TrailRenderer>(fx, "trailL").emitting}\n");
             }

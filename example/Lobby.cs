@@ -141,7 +141,8 @@ namespace Example
                 var tag = Host.Child<Il2CppTMPro.TextMeshPro>(fx, "nametag");
                 Vector3 at = box.transform.position;
                 byte id = rigs.OrderBy(r => Flat(r.Value.transform.GetChild(0).position - at)).Select(r => r.Key).FirstOrDefault();
-                sb.Append($"peer {id}: tag={(tag != null && tag.gameObject.activeSelf ? tag.text : "-")} visible={fx.activeSelf} arcs={Host.On(fx, "arc")} ")
+                int particles = Host.LiveSystems(fx).Sum(p => p.particleCount);
+                sb.Append($"peer {id}: tag={(tag != null && tag.gameObject.activeSelf ? tag.text : "-")} visible={fx.activeSelf} arcs={Host.On(fx, "arc")} particles={particles} ")
                   .Append($"clip={(box.clip != null ? box.clip.name : "-")} playing={box.isPlaying} time={box.time.ToString("0.##", CultureInfo.InvariantCulture)}\n");
             }
             return sb.Length > 0 ? sb.ToString() : "no other players shown\n";
