@@ -161,7 +161,7 @@ namespace VelraNia
             int wanted = emitArcs ? Mathf.RoundToInt(Mathf.Lerp(3, 14, look.Intensity) * (Settings.Performance ? 0.6f : 1f)) : 0;
             // Storm gets two extra arcs but never more than the 14 created. With intensity 0.5,
             // Lerp gives 8.5 and rounds to 8; Performance gives 5.1, which rounds to 5.
-            if (aura == AuraType.Storm) wanted = Mathf.Min(14, wanted + 2);
+            if (emitArcs && aura == AuraType.Storm) wanted = Mathf.Min(14, wanted + 2);
 
             for (int i = 0; i < arcs.Count; i++)
             {
