@@ -374,7 +374,7 @@ namespace Example
             GameObject drop = Find("Cymetor_Drop");
             Light flash = drop == null ? null : Child<Light>(drop, "flash");
             sb.Append($"drop: count={Drop.Count} rings={On(drop, "ring")} bolts={On(drop, "bolt")} flash={flash != null && flash.enabled}\n");
-            sb.Append($"size: name={Powers.SizeNames[Powers.SizeIndex]} override={(Fusion ? Lobby.HeightOverride() : "none")} error={Powers.SizeError}\n");
+            sb.Append($"size: size={Powers.SizeNames[Powers.SizeIndex]} override={(Fusion ? Lobby.HeightOverride() : "none")} error={Powers.SizeError}\n");
             sb.Append($"health: {F(health.curr_Health)} mode={health.healthMode}\n");
             sb.Append($"haptics: left={leftController.haptor.Taps} right={rightController.haptor.Taps}\n");
             AudioSource sfx = menu == null ? Find("Cymetor_Menu")?.GetComponent<AudioSource>() : menu.GetComponent<AudioSource>();

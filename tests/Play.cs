@@ -58,7 +58,7 @@ namespace Tests
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             // Each command is echoed as "> command" before what it printed.
-            string[] parts = Regex.Split("\n" + output, "\n> [^\n]*").Skip(1).ToArray();
+            string[] parts = Regex.Split("\n" + output, "\n> [^\n]*").Skip(1).Select(s => s + "\n").ToArray();
             Assert.True(commands.Length == parts.Length, output);
             return parts;
         }
