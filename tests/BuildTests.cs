@@ -34,7 +34,7 @@ namespace Tests
             var saved = new LookState
             {
                 Aura = AuraType.VoidSmoke, AuraOn = false, ColorIndex = 3, Intensity = 0.5f, Parts = AuraParts.Feet, BeatPulse = false,
-                Effects = Fx.Wings | Fx.NameTag, Name = "Kai;", Volume = 0.3f, Range = 50f, Boombox = false,
+                Effects = Fx.Wings | Fx.NameTag, Name = "Kai;aura=0", Volume = 0.3f, Range = 50f, Boombox = false,
             };
             Settings.LeftArmMenu = Settings.UiSounds = Settings.Haptics = Settings.SyncToLobby = Settings.ShowOthers = false;
             Settings.NmLasers = Settings.NmGlitch = Settings.NmCubes = false;
@@ -49,7 +49,7 @@ namespace Tests
 
             var l = new LookState();
             Settings.Load(l);
-            Assert.Equal((AuraType.VoidSmoke, false, (byte)3, 0.5f, AuraParts.Feet, false, Fx.Wings | Fx.NameTag, "Kai", 0.3f, 50f, false),
+            Assert.Equal((AuraType.VoidSmoke, false, (byte)3, 0.5f, AuraParts.Feet, false, Fx.Wings | Fx.NameTag, "Kaiaura=0", 0.3f, 50f, false),
                 (l.Aura, l.AuraOn, l.ColorIndex, l.Intensity, l.Parts, l.BeatPulse, l.Effects, l.Name, l.Volume, l.Range, l.Boombox));
             Assert.Equal((false, false, false, false, false, false, false, false, true, true, 2, 0, "Dark.mp3"),
                 (Settings.LeftArmMenu, Settings.UiSounds, Settings.Haptics, Settings.SyncToLobby, Settings.ShowOthers, Settings.NmLasers, Settings.NmGlitch,

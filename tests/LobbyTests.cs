@@ -28,17 +28,19 @@ namespace Tests
         {
             string dir = Play.WithTracks(("Song", 30f));
             string[] o = Play.Run(dir, true, "peer 1 Bob on=0 fx=NameTag,EyeGlow playing=1 track=Song.wav time=5 drop=3", "frames 60", "peers",
-                "gesture", "menu", "peer 1 Bob fx=NameTag drop=4", "frames 2", "state", "peers", "tap SETTINGS", "tap Show others' effects", "frames 2", "peers");
+                "frames 240", "peers", "gesture", "menu", "peer 1 Bob fx=NameTag drop=4 playing=1 track=Song.wav time=8.5", "frames 2", "state", "peers", "tap SETTINGS", "tap Show others' effects", "frames 2", "peers");
             // Eye glow is the only thing Bob's aura-less look emits.
             Assert.Equal(("Bob", "True", "0", "Song", "True"), (Play.Get(o[2], "tag"), Play.Get(o[2], "visible"), Play.Get(o[2], "arcs"), Play.Get(o[2], "clip"), Play.Get(o[2], "playing")));
             Assert.NotEqual("0", Play.Get(o[2], "particles"));
             Assert.InRange(Play.Num(o[2], "time"), 5.5f, 5.9f);
-            Assert.Contains("\nLINK  FUSION\n2 PLAYERS IN LOBBY\n", o[4]);
+            // Bob's track keeps Bob's time.
+            Assert.InRange(Play.Num(o[4], "time"), 5f + 2.9f, 5f + 3.5f);
+            Assert.Contains("\nLINK  FUSION\n2 PLAYERS IN LOBBY\n", o[6]);
             // The drop counter moved, so one drop plays at Bob's feet; the local count stays.
-            Assert.Equal("0", Play.Get(o[7], "count"));
-            Assert.NotEqual("0", Play.Get(o[7], "rings"));
-            Assert.NotEqual("0", Play.Get(o[8], "arcs"));
-            Assert.Equal(("False", "False"), (Play.Get(o[12], "visible"), Play.Get(o[12], "playing")));
+            Assert.Equal("0", Play.Get(o[9], "count"));
+            Assert.NotEqual("0", Play.Get(o[9], "rings"));
+            Assert.NotEqual("0", Play.Get(o[10], "arcs"));
+            Assert.Equal(("False", "False"), (Play.Get(o[14], "visible"), Play.Get(o[14], "playing")));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using UnityEngine.UI;
 using VelraNia;
 using Xunit;
 using Color = UnityEngine.Color;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Tests
 {
@@ -75,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheTriggerWithThePalmAwayDoesNothing()
+        public void ThePalmCountsWithin10CmOfTheForearmAndAwayDoesNothing()
         {
             host.RestHands();
             bool open = Menu.IsOpen;
@@ -86,6 +87,14 @@ namespace Tests
             c.primaryHeld = false;
             host.Frame();
             Assert.Equal((open, taps), (Menu.IsOpen, c.haptor.Taps));
+
+            Vector3 hand = BoneLib.Player.LeftHand.transform.position;
+            Vector3 elbow = Vector3.Lerp(hand, BoneLib.Player.Head.position - Vector3.up * 0.35f, 0.45f);
+            BoneLib.Player.RightHand.transform.position = Vector3.Lerp(elbow, hand, 0.5f) + Vector3.up * 0.06f;
+            c.primaryDown = true;
+            host.Frame();
+            host.RestHands();
+            Assert.Equal((!open, taps + 1), (Menu.IsOpen, c.haptor.Taps));
         }
 
         [Fact]
@@ -103,6 +112,8 @@ namespace Tests
         {
             Play.Open(host, "EFFECTS");
             Fx before = Core.Look.Effects;
+            var haptor = BoneLib.Player.LeftController.haptor;
+            int taps = haptor.Taps;
             Image button = host.Button("Halo", 1).GetComponent<Image>();
             Color rest = button.color;
             UnityEngine.Vector2 p = host.PanelPoint(button.rectTransform);
@@ -113,7 +124,7 @@ namespace Tests
             host.Frames(60);
             host.RestHands();
             host.Frame();
-            Assert.Equal(before ^ Fx.Halo, Core.Look.Effects);
+            Assert.Equal((before ^ Fx.Halo, taps + 1), (Core.Look.Effects, haptor.Taps));
         }
 
         [Fact]

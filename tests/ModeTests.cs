@@ -75,6 +75,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TheBassDropNeverPushesThePlayersRig()
+        {
+            Rigidbody player = host.Rig.GetComponentInChildren<Rigidbody>();
+            host.Execute("bonemenu BASS DROP");
+            Assert.Equal(0f, player.velocity.magnitude);
+            host.Frames(200);
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
         public void TheBassDropFlashesPushesPropsWithin9MAndSlowsTimeOnlyForAWhile()
         {
             string[] o = Play.Run("frames 2", "prop 2 0.15 0", "prop 12 0.15 0", "bonemenu BASS DROP", "state", "props", "frames 34", "state", "frames 2", "state", "frames 200", "state");

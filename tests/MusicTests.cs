@@ -34,10 +34,11 @@ namespace Tests
         public void AtTheEndTheNextTrackPlaysOrTheSameOneOnRepeat()
         {
             string dir = Play.WithTracks(("One", 1.5f), ("Two", 1.5f));
-            string[] o = Play.Run(dir, false, "gesture", "tap MUSIC", "tap One", "frames 200", "state",
-                "tap SETTINGS", "tap Repeat one track", "frames 200", "state");
+            string[] o = Play.Run(dir, false, new[] { "gesture", "tap MUSIC", "tap One", "frames 200", "state", "tap SETTINGS", "tap Repeat one track" }
+                .Concat(Play.Repeat(10, "frames 50", "state")).ToArray());
             Assert.Equal(("Two", "True"), (Play.Get(o[4], "current"), Play.Get(o[4], "playing")));
-            Assert.Equal(("Two", "True"), (Play.Get(o[8], "current"), Play.Get(o[8], "playing")));
+            // Over several ends of Two, it is always Two that plays again.
+            Assert.All(Enumerable.Range(0, 10).Select(i => o[8 + 2 * i]), s => Assert.Equal(("Two", "True"), (Play.Get(s, "current"), Play.Get(s, "playing"))));
         }
 
         [Fact]
