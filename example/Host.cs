@@ -377,7 +377,8 @@ namespace Example
             sb.Append($"size: size={Powers.SizeNames[Powers.SizeIndex]} override={(Fusion ? Lobby.HeightOverride() : "none")} error={Powers.SizeError}\n");
             sb.Append($"health: {F(health.curr_Health)} mode={health.healthMode}\n");
             sb.Append($"haptics: left={leftController.haptor.Taps} right={rightController.haptor.Taps}\n");
-            AudioSource sfx = menu == null ? Find("Cymetor_Menu")?.GetComponent<AudioSource>() : menu.GetComponent<AudioSource>();
+            GameObject menuRoot = Find("Cymetor_Menu");
+            AudioSource sfx = menuRoot == null ? null : menuRoot.GetComponent<AudioSource>();
             sb.Append("sound: ").Append(sfx != null && sfx.lastOneShot != null ? sfx.lastOneShot.name : "none").Append('\n');
             return sb.ToString();
         }

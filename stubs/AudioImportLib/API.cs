@@ -16,50 +16,33 @@ namespace AudioImportLib
     {
         public static AudioClip LoadAudioClip(string path, bool dontDestroyOnLoad)
         {
-            float[] samples;
-            int channels, rate;
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
                 case ".wav":
                     using (var wav = new WaveFileReader(path))
                     {
                         ISampleProvider sp = wav.ToSampleProvider();
-                        channels = sp.WaveFormat.Channels;
-                        rate = sp.WaveFormat.SampleRate;
-                        samples = ReadAll(sp.Read);
+                        return Clip(path, sp.WaveFormat.Channels, sp.WaveFormat.SampleRate, sp.Read);
                     }
-                    break;
                 case ".mp3":
-                    using (var mp3 = new MpegFile(path))
-                    {
-                        channels = mp3.Channels;
-                        rate = mp3.SampleRate;
-                        samples = ReadAll(mp3.ReadSamples);
-                    }
-                    break;
+                    using (var mp3 = new MpegFile(path)) return Clip(path, mp3.Channels, mp3.SampleRate, mp3.ReadSamples);
                 case ".ogg":
-                    using (var ogg = new VorbisReader(path))
-                    {
-                        channels = ogg.Channels;
-                        rate = ogg.SampleRate;
-                        samples = ReadAll(ogg.ReadSamples);
-                    }
-                    break;
+                    using (var ogg = new VorbisReader(path)) return Clip(path, ogg.Channels, ogg.SampleRate, ogg.ReadSamples);
                 default:
                     throw new NotSupportedException(Path.GetExtension(path) + " files are not decoded");
             }
-            var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), samples.Length / channels, channels, rate, false);
-            clip.SetData(new Il2CppStructArray<float>(samples), 0);
-            return clip;
         }
 
-        private static float[] ReadAll(Func<float[], int, int, int> read)
+        /// <summary>Reads every interleaved sample into a clip named after the file.</summary>
+        private static AudioClip Clip(string path, int channels, int rate, Func<float[], int, int, int> read)
         {
             var all = new List<float>();
             var buf = new float[16384];
             int n;
             while ((n = read(buf, 0, buf.Length)) > 0) all.AddRange(new ArraySegment<float>(buf, 0, n));
-            return all.ToArray();
+            var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), all.Count / channels, channels, rate, false);
+            clip.SetData(new Il2CppStructArray<float>(all.ToArray()), 0);
+            return clip;
         }
     }
 }

@@ -22,25 +22,24 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppStructArray<T> : IEnumerable<T> where T : struct
+    /// <summary>A wrapped array, made from an array or any sequence.</summary>
+    public abstract class Il2CppArrayBase<T> : IEnumerable<T>
     {
         private readonly T[] items;
-        public Il2CppStructArray(T[] items) { this.items = items; }
-        public Il2CppStructArray(IEnumerable<T> items) { this.items = new List<T>(items).ToArray(); }
+        protected Il2CppArrayBase(IEnumerable<T> items) { this.items = new List<T>(items).ToArray(); }
         public int Length => items.Length;
         public T this[int i] { get { return items[i]; } set { items[i] = value; } }
         public IEnumerator<T> GetEnumerator() { return ((IEnumerable<T>)items).GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
     }
 
-    public class Il2CppReferenceArray<T> : IEnumerable<T> where T : Il2CppObjectBase
+    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
-        private readonly T[] items;
-        public Il2CppReferenceArray(T[] items) { this.items = items; }
-        public Il2CppReferenceArray(IEnumerable<T> items) { this.items = new List<T>(items).ToArray(); }
-        public int Length => items.Length;
-        public T this[int i] { get { return items[i]; } set { items[i] = value; } }
-        public IEnumerator<T> GetEnumerator() { return ((IEnumerable<T>)items).GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
+        public Il2CppStructArray(IEnumerable<T> items) : base(items) { }
+    }
+
+    public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
+    {
+        public Il2CppReferenceArray(IEnumerable<T> items) : base(items) { }
     }
 }
