@@ -10,19 +10,16 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
         public static Vector2 operator *(Vector2 a, float k) { return new Vector2(a.x * k, a.y * k); }
         public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { return a + (b - a) * Mathf.Clamp01(t); }
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -99,8 +96,6 @@ namespace UnityEngine
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
         public static Quaternion Euler(Vector3 e) { return Euler(e.x, e.y, e.z); }
-
-        public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {

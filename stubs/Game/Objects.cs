@@ -201,8 +201,6 @@ namespace UnityEngine
             return new Vector3(q.x / localScale.x, q.y / localScale.y, q.z / localScale.z);
         }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position;

@@ -24,7 +24,6 @@ namespace LabFusion.Network.Serialization
     /// <summary>One call serves both ways: a writer reads each value, a reader sets it.</summary>
     public interface INetSerializer
     {
-        bool IsReader { get; }
         void SerializeValue(ref byte value);
         void SerializeValue(ref bool value);
         void SerializeValue(ref int value);
@@ -41,7 +40,6 @@ namespace LabFusion.Utilities
         private readonly MemoryStream stream = new MemoryStream();
         private readonly BinaryWriter w;
         public NetWriter() { w = new BinaryWriter(stream); }
-        public bool IsReader => false;
         public void SerializeValue(ref byte value) { w.Write(value); }
         public void SerializeValue(ref bool value) { w.Write(value); }
         public void SerializeValue(ref int value) { w.Write(value); }
@@ -62,7 +60,6 @@ namespace LabFusion.Utilities
     {
         private readonly BinaryReader r;
         public NetReader(byte[] bytes) { r = new BinaryReader(new MemoryStream(bytes)); }
-        public bool IsReader => true;
         public void SerializeValue(ref byte value) { value = r.ReadByte(); }
         public void SerializeValue(ref bool value) { value = r.ReadBoolean(); }
         public void SerializeValue(ref int value) { value = r.ReadInt32(); }
