@@ -326,7 +326,7 @@ namespace Example
             return PunchBag.lastDamage;
         }
 
-        private static string F(float v) { return v.ToString("0.##", CultureInfo.InvariantCulture); }
+        internal static string F(float v) { return v.ToString("0.##", CultureInfo.InvariantCulture); }
 
         private static string Hex(Color c)
         {

@@ -143,7 +143,7 @@ namespace Example
                 byte id = rigs.OrderBy(r => Flat(r.Value.transform.GetChild(0).position - at)).Select(r => r.Key).FirstOrDefault();
                 int particles = Host.LiveSystems(fx).Sum(p => p.particleCount);
                 sb.Append($"peer {id}: tag={(tag != null && tag.gameObject.activeSelf ? tag.text : "-")} visible={fx.activeSelf} arcs={Host.On(fx, "arc")} particles={particles} ")
-                  .Append($"clip={(box.clip != null ? box.clip.name : "-")} playing={box.isPlaying} time={box.time.ToString("0.##", CultureInfo.InvariantCulture)}\n");
+                  .Append($"clip={(box.clip != null ? box.clip.name : "-")} playing={box.isPlaying} time={Host.F(box.time)}\n");
             }
             return sb.Length > 0 ? sb.ToString() : "no other players shown\n";
         }
