@@ -25,7 +25,24 @@ namespace Example
     public sealed class Host
     {
         public const float FrameTime = 1f / 90f;
+        // Where a 1.76 m avatar's parts stand, from the floor under the rig; a taller one's scale
+        // with its height.
+        private static readonly Vector3 HeadAt = new Vector3(0f, 1.65f, 0f);
         private static readonly Vector3 LeftRest = new Vector3(-0.2f, 0.95f, 0.25f), RightRest = new Vector3(0.2f, 0.95f, 0.25f);
+        private static readonly (HumanBodyBones bone, Vector3 at)[] Bones =
+        {
+            (HumanBodyBones.Hips, new Vector3(0f, 0.92f, 0f)),
+            (HumanBodyBones.Spine, new Vector3(0f, 1.1f, 0f)),
+            (HumanBodyBones.Chest, new Vector3(0f, 1.3f, 0f)),
+            (HumanBodyBones.LeftLowerArm, new Vector3(-0.22f, 1.08f, 0.02f)),
+            (HumanBodyBones.RightLowerArm, new Vector3(0.22f, 1.08f, 0.02f)),
+            (HumanBodyBones.LeftFoot, new Vector3(-0.1f, 0.1f, 0f)),
+            (HumanBodyBones.RightFoot, new Vector3(0.1f, 0.1f, 0f)),
+            (HumanBodyBones.LeftEye, new Vector3(-0.032f, 1.69f, 0.07f)),
+            (HumanBodyBones.RightEye, new Vector3(0.032f, 1.69f, 0.07f)),
+        };
+        // The last finger bones, from the left hand; the index finger is on the thumb's side (+x).
+        private static readonly Vector3 IndexTip = new Vector3(0.01f, 0f, 0.09f), MiddleTip = new Vector3(-0.01f, 0f, 0.095f);
 
         public readonly bool Fusion;
         public readonly MelonMod Mod;
@@ -34,6 +51,9 @@ namespace Example
         public readonly ImpactProperties PunchBag;
         private readonly RigManager rigManager;
         private readonly Transform head, leftHand, rightHand;
+        private readonly Transform leftIndex, leftMiddle, rightIndex, rightMiddle;
+        /// <summary>The avatar's height over 1.76 m.</summary>
+        private float bodyScale = 1f;
         private readonly BaseController leftController, rightController;
         private readonly Player_Health health;
         private readonly TriggerRefProxy fist;
@@ -52,10 +72,14 @@ namespace Example
             rigManager = Rig.AddComponent<RigManager>();
             health = Rig.AddComponent<Player_Health>();
             rigManager.health = health;
-            rigManager.avatar = NewAvatar(1.76f);
-            head = Part("Head", new Vector3(0f, 1.65f, 0f)).transform;
+            head = Part("Head", HeadAt).transform;
             leftHand = Part("LeftHand", LeftRest).transform;
             rightHand = Part("RightHand", RightRest).transform;
+            leftIndex = Finger(leftHand, "LeftIndexDistal");
+            leftMiddle = Finger(leftHand, "LeftMiddleDistal");
+            rightIndex = Finger(rightHand, "RightIndexDistal");
+            rightMiddle = Finger(rightHand, "RightMiddleDistal");
+            rigManager.avatar = NewAvatar(1.76f);
             fist = rightHand.gameObject.AddComponent<TriggerRefProxy>();
             fist.root = Rig;
             leftController = Part("LeftController", LeftRest).AddComponent<BaseController>();
@@ -98,12 +122,47 @@ namespace Example
             return go;
         }
 
+        private static Transform Finger(Transform hand, string name)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(hand, false);
+            return t;
+        }
+
+        /// <summary>
+        /// A humanoid avatar of that height. Its Animator's bones stand at the places of a 1.76 m
+        /// body scaled by the height; its head and hands are the rig's own, moved there, and the
+        /// last finger bones sit on the hands.
+        /// </summary>
         private Avatar NewAvatar(float height)
         {
+            bodyScale = height / 1.76f;
             var go = new GameObject("Avatar");
             go.transform.SetParent(Rig.transform, false);
             var a = go.AddComponent<Avatar>();
             a.height = height;
+            var anim = go.AddComponent<Animator>();
+            anim.isHuman = true;
+            foreach (var (bone, at) in Bones)
+            {
+                var t = new GameObject(bone.ToString()).transform;
+                t.SetParent(go.transform, false);
+                t.localPosition = at * bodyScale;
+                anim.bones[bone] = t;
+            }
+            head.position = HeadAt * bodyScale;
+            leftIndex.localPosition = IndexTip * bodyScale;
+            leftMiddle.localPosition = MiddleTip * bodyScale;
+            rightIndex.localPosition = new Vector3(-IndexTip.x, IndexTip.y, IndexTip.z) * bodyScale;
+            rightMiddle.localPosition = new Vector3(-MiddleTip.x, MiddleTip.y, MiddleTip.z) * bodyScale;
+            anim.bones[HumanBodyBones.Head] = head;
+            anim.bones[HumanBodyBones.LeftHand] = leftHand;
+            anim.bones[HumanBodyBones.RightHand] = rightHand;
+            anim.bones[HumanBodyBones.LeftIndexDistal] = leftIndex;
+            anim.bones[HumanBodyBones.LeftMiddleDistal] = leftMiddle;
+            anim.bones[HumanBodyBones.RightIndexDistal] = rightIndex;
+            anim.bones[HumanBodyBones.RightMiddleDistal] = rightMiddle;
+            RestHands();
             return a;
         }
 
@@ -112,6 +171,7 @@ namespace Example
             Time.Advance(FrameTime);
             Mod.OnUpdate();
             Mod.OnFixedUpdate();
+            Physics.Simulate(Time.fixedDeltaTime);
             leftController.primaryDown = rightController.primaryDown = false;
         }
 
@@ -121,19 +181,22 @@ namespace Example
         }
 
         /// <summary>
-        /// The right palm on the middle of the left forearm, trigger pressed for one frame and held
-        /// for the given seconds, then let go. The elbow sits 45% of the way from the hand to the
-        /// chest, 0.35 m below the head.
+        /// The other palm on the middle of the menu arm's forearm, between the avatar's lower-arm
+        /// bone and hand, and that hand's trigger pressed for one frame and held for the given
+        /// seconds, then let go. The menu arm is the left one unless Settings' MENU ARM is RIGHT.
         /// </summary>
         public void Gesture(float holdSeconds)
         {
-            Vector3 elbow = Vector3.Lerp(leftHand.position, head.position - Vector3.up * 0.35f, 0.45f);
-            rightHand.position = Vector3.Lerp(elbow, leftHand.position, 0.5f);
-            rightController.primaryDown = rightController.primaryHeld = true;
+            bool left = Settings.LeftArmMenu;
+            Transform arm = left ? leftHand : rightHand, palm = left ? rightHand : leftHand;
+            BaseController trigger = left ? rightController : leftController;
+            var anim = rigManager.avatar.GetComponent<Animator>();
+            palm.position = Vector3.Lerp(anim.GetBoneTransform(left ? HumanBodyBones.LeftLowerArm : HumanBodyBones.RightLowerArm).position, arm.position, 0.5f);
+            trigger.primaryDown = trigger.primaryHeld = true;
             Frame();
             Frames(Mathf.RoundToInt(holdSeconds / FrameTime));
-            rightController.primaryHeld = false;
-            rightHand.position = RightRest;
+            trigger.primaryHeld = false;
+            RestHands();
             Frame();
         }
 
@@ -224,17 +287,20 @@ namespace Example
 
         /// <summary>
         /// The left fingertip at the panel point (x right, y down from its top-left, in the menu's
-        /// units), z units behind the panel; a negative z is in front of it.
+        /// units), z units behind the panel; a negative z is in front of it. The tip is up to
+        /// 2.5 cm past the index finger's last bone, away from the middle finger's.
         /// </summary>
         public void Fingertip(float x, float y, float z)
         {
-            leftHand.position = PanelFrame().TransformPoint(new Vector3(x, -y, z));
+            Vector3 across = leftIndex.position - leftMiddle.position;
+            Vector3 tip = leftIndex.position + across.normalized * Mathf.Min(0.025f, across.magnitude);
+            leftHand.position = PanelFrame().TransformPoint(new Vector3(x, -y, z)) - (tip - leftHand.position);
         }
 
         public void RestHands()
         {
-            leftHand.position = LeftRest;
-            rightHand.position = RightRest;
+            leftHand.position = LeftRest * bodyScale;
+            rightHand.position = RightRest * bodyScale;
         }
 
         /// <summary>
@@ -358,7 +424,7 @@ namespace Example
             GameObject fx = Find("Cymetor_LocalFx");
             AudioSource boombox = fx == null ? null : Child<AudioSource>(fx, "boombox");
             Track t = Music.CurrentTrack;
-            sb.Append($"music: tracks={Music.Tracks.Count} current={(t != null ? t.Title : "-")} playing={boombox != null && boombox.isPlaying} time={F(boombox != null ? boombox.time : 0f)} volume={F(boombox != null ? boombox.volume : l.Volume)} boombox={l.Boombox} range={F(l.Range)}\n");
+            sb.Append($"music: tracks={Music.Tracks.Count} current={(t != null ? t.Title : "-")} playing={boombox != null && boombox.isPlaying} time={F(boombox != null ? boombox.time : 0f)} volume={F(boombox != null ? boombox.volume : l.Volume)} boombox={boombox != null && boombox.spatialBlend == 1f} range={F(boombox != null ? boombox.maxDistance : 0f)}\n");
 
             GameObject modes = Find("Cymetor_Modes");
             Light red = modes == null ? null : Child<Light>(modes, "redLight");

@@ -38,8 +38,8 @@ namespace VelraNia
             right = Vector3.Cross(Vector3.up, fwd);
 
             // The Animator lookup runs at most once per second, or at once if the cached native
-            // object was destroyed.
-            if (Time.unscaledTime > nextLookup || (anim != null && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)anim).WasCollected))
+            // object was destroyed. A destroyed one equals null, so the reference is tested.
+            if (Time.unscaledTime > nextLookup || (anim is not null && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)anim).WasCollected))
             {
                 nextLookup = Time.unscaledTime + 1f;
                 try

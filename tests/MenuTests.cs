@@ -76,6 +76,14 @@ namespace Tests
         }
 
         [Fact]
+        public void WithTheMenuOnTheRightArmTheLeftPalmOnItOpensAndClosesTheMenu()
+        {
+            string[] o = Play.Run("gesture", "tap SETTINGS", "tap RIGHT", "bonemenu Open / close menu", "gesture", "state", "gesture", "state");
+            Assert.Contains("menu: open", o[5]);
+            Assert.Contains("menu: closed", o[7]);
+        }
+
+        [Fact]
         public void ThePalmCountsWithin10CmOfTheForearmAndAwayDoesNothing()
         {
             host.RestHands();
@@ -89,8 +97,8 @@ namespace Tests
             Assert.Equal((open, taps), (Menu.IsOpen, c.haptor.Taps));
 
             Vector3 hand = BoneLib.Player.LeftHand.transform.position;
-            Vector3 elbow = Vector3.Lerp(hand, BoneLib.Player.Head.position - Vector3.up * 0.35f, 0.45f);
-            BoneLib.Player.RightHand.transform.position = Vector3.Lerp(elbow, hand, 0.5f) + Vector3.up * 0.06f;
+            Vector3 lower = BoneLib.Player.RigManager.avatar.GetComponent<UnityEngine.Animator>().GetBoneTransform(UnityEngine.HumanBodyBones.LeftLowerArm).position;
+            BoneLib.Player.RightHand.transform.position = Vector3.Lerp(lower, hand, 0.5f) + Vector3.up * 0.06f;
             c.primaryDown = true;
             host.Frame();
             host.RestHands();

@@ -46,28 +46,40 @@ namespace Tests
         }
 
         [Fact]
-        public void ZeroGravityLiftsLoosePropsButNotKinematicOnesNorThePlayerAndALevelUnloadDropsThem()
+        public void ZeroGravityLiftsANearLoosePropThatSinksSlowlyBackButNotAFarOneNorThePlayerAndALevelUnloadDropsThem()
         {
             Play.Open(host, "MODES");
-            Rigidbody loose = host.AddProp(new Vector3(1f, 0.15f, 1f), 1f), held = host.AddProp(new Vector3(-1f, 0.15f, 1f), 1f);
-            held.isKinematic = true;
+            Rigidbody loose = host.AddProp(new Vector3(1f, 0.15f, 1f), 1f), far = host.AddProp(new Vector3(30f, 0.15f, 0f), 1f);
+            Rigidbody aloft = host.AddProp(new Vector3(-1f, 14f, 1f), 1f);
             Rigidbody player = host.Rig.GetComponentInChildren<Rigidbody>();
+            Vector3 standing = player.transform.position;
             try
             {
                 host.Execute("tap ZERO GRAVITY");
                 host.Frames(60);
                 Assert.Equal(WorldMode.ZeroGravity, Modes.Mode);
-                Assert.True(loose.velocity.y > 1f);
-                Assert.Equal((0f, 0f), (held.velocity.y, player.velocity.y));
-                float v = loose.velocity.y;
+                Assert.True(loose.transform.position.y > 0.25f && loose.velocity.y > 0f);
+                float slowest = 0f;
+                for (int i = 0; i < 400; i++)
+                {
+                    host.Frame();
+                    slowest = Mathf.Min(slowest, loose.velocity.y);
+                }
+                Assert.InRange(slowest, -0.6f, -0.1f);
+                Assert.Equal(0.15f, loose.transform.position.y, 2);
+                Assert.Equal((new Vector3(30f, 0.15f, 0f), standing), (far.transform.position, player.transform.position));
+                // A level unload lets go of the floated bodies: the next step pulls with all of gravity.
+                float v = aloft.velocity.y;
                 BoneLib.Hooking.OnLevelUnloaded();
                 host.Mod.OnFixedUpdate();
-                Assert.Equal(v, loose.velocity.y);
+                Physics.Simulate(Time.fixedDeltaTime);
+                Assert.Equal(v + Physics.gravity.y * Time.fixedDeltaTime, aloft.velocity.y, 4);
             }
             finally
             {
                 Object.Destroy(loose.gameObject);
-                Object.Destroy(held.gameObject);
+                Object.Destroy(far.gameObject);
+                Object.Destroy(aloft.gameObject);
                 Play.Open(host, "MODES");
                 host.Execute("tap ZERO GRAVITY");
             }
@@ -87,7 +99,7 @@ namespace Tests
         [Fact]
         public void TheBassDropFlashesPushesPropsWithin9MAndSlowsTimeOnlyForAWhile()
         {
-            string[] o = Play.Run("frames 2", "prop 2 0.15 0", "prop 12 0.15 0", "bonemenu BASS DROP", "state", "props", "frames 34", "state", "frames 2", "state", "frames 200", "state");
+            string[] o = Play.Run("frames 2", "prop 2 0.15 0", "prop 12 0.15 0", "bonemenu BASS DROP", "state", "props", "frames 34", "state", "frames 2", "state", "frames 200", "state", "props");
             Assert.Equal(("1", "True", "0.3"), (Play.Get(o[4], "count"), Play.Get(o[4], "flash"), Play.Get(o[4], "timeScale")));
             Assert.NotEqual("0", Play.Get(o[4], "rings"));
             string[] props = o[5].Trim().Split('\n');
@@ -95,6 +107,8 @@ namespace Tests
             Assert.EndsWith("velocity (0.00, 0.00, 0.00)", props[1]);
             Assert.True(Play.Get(o[7], "bolts") != "0" || Play.Get(o[9], "bolts") != "0");
             Assert.Equal(("1", "0", "0", "False"), (Play.Get(o[11], "timeScale"), Play.Get(o[11], "rings"), Play.Get(o[11], "bolts"), Play.Get(o[11], "flash")));
+            // The pushed prop flew and landed farther out; the far one never moved.
+            Assert.Matches(@"prop 1: position \((\d{2}|[5-9])\.\d+, 0\.15, 0\.00\) .*\nprop 2: position \(12\.00, 0\.15, 0\.00\)", o[12]);
         }
     }
 }

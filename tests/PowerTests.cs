@@ -27,6 +27,21 @@ namespace Tests
             Assert.Equal(("Normal", "none", ""), (Play.Get(o[9], "size"), Play.Get(o[9], "override"), Play.Get(o[9], "error")));
         }
 
+        [Fact]
+        public void ATallerAvatarGivesTheBodyPoseALargerScale()
+        {
+            try
+            {
+                host.SwitchAvatar(2.5f);
+                Assert.Equal(2.5f / 1.76f, Core.Pose.scale, 2);
+            }
+            finally
+            {
+                host.SwitchAvatar(1.76f);
+            }
+            Assert.Equal(1f, Core.Pose.scale, 2);
+        }
+
         private static Player_Health Health => BoneLib.Player.RigManager.health.TryCast<Player_Health>();
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for Unity's physics (UnityEngine): box colliders that the host places, ray and sphere
-// queries against their axis-aligned boxes, and rigidbodies whose velocity the forces change.
-// Nothing moves on its own: there is no motion integration.
+// queries against their axis-aligned boxes, and rigidbodies that the forces and gravity move in
+// each physics step, stopped by other boxes.
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -86,6 +86,50 @@ namespace UnityEngine
                 return Vector3.Distance(closest, center) <= radius;
             }).Cast<Collider>());
         }
+
+        private static bool Overlap(BoxCollider a, BoxCollider b)
+        {
+            a.Bounds(out var amin, out var amax);
+            b.Bounds(out var bmin, out var bmax);
+            return amin.x < bmax.x && bmin.x < amax.x && amin.y < bmax.y && bmin.y < amax.y && amin.z < bmax.z && bmin.z < amax.z;
+        }
+
+        /// <summary>
+        /// One physics step: the forces added since the last step change the velocity, gravity
+        /// pulls the bodies that use it, and each body moves axis by axis. A move that would make
+        /// its box overlap another solid box is undone and stops that axis, so a prop rests on the
+        /// floor, where friction slows its sliding.
+        /// </summary>
+        public static void Simulate(float step)
+        {
+            var solid = Boxes(QueryTriggerInteraction.Ignore).ToList();
+            foreach (var rb in Object.Live<Rigidbody>().Where(r => r.gameObject.activeInHierarchy).ToList())
+            {
+                // A body that forces pushed in this step stays awake.
+                bool pushed = rb.pushed.sqrMagnitude > 0f;
+                rb.velocity += rb.pushed;
+                rb.pushed = Vector3.zero;
+                if (rb.isKinematic) continue;
+                if (rb.useGravity) rb.velocity += gravity * step;
+                var own = solid.Where(b => b.attachedRigidbody == rb).ToList();
+                var others = solid.Except(own).ToList();
+                bool grounded = false;
+                for (int i = 0; i < 3; i++)
+                {
+                    var move = new Vector3(i == 0 ? rb.velocity.x : 0f, i == 1 ? rb.velocity.y : 0f, i == 2 ? rb.velocity.z : 0f) * step;
+                    rb.transform.position += move;
+                    if (!own.Any(b => others.Any(o => Overlap(b, o)))) continue;
+                    rb.transform.position -= move;
+                    grounded |= i == 1 && move.y < 0f;
+                    rb.velocity = new Vector3(i == 0 ? 0f : rb.velocity.x, i == 1 ? 0f : rb.velocity.y, i == 2 ? 0f : rb.velocity.z);
+                }
+                // Unity's default material: dynamic friction 0.6.
+                var slide = new Vector3(rb.velocity.x, 0f, rb.velocity.z);
+                if (grounded && slide.sqrMagnitude > 0f)
+                    rb.velocity -= slide * Mathf.Min(1f, 0.6f * gravity.magnitude * step / slide.magnitude);
+                rb.asleep = !pushed && rb.velocity.sqrMagnitude < 0.01f;
+            }
+        }
     }
 
     public sealed class Rigidbody : Component
@@ -93,16 +137,19 @@ namespace UnityEngine
         public float mass = 1f;
         public Vector3 velocity;
         public bool isKinematic, useGravity = true;
+        // The velocity change that the forces added since the last step give in the next one.
+        internal Vector3 pushed;
+        internal bool asleep;
 
         public void AddForce(Vector3 f, ForceMode mode)
         {
             if (isKinematic) return;
             switch (mode)
             {
-                case ForceMode.Force: velocity += f * (Time.fixedDeltaTime / mass); break;
-                case ForceMode.Acceleration: velocity += f * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: velocity += f / mass; break;
-                default: velocity += f; break;
+                case ForceMode.Force: pushed += f * (Time.fixedDeltaTime / mass); break;
+                case ForceMode.Acceleration: pushed += f * Time.fixedDeltaTime; break;
+                case ForceMode.Impulse: pushed += f / mass; break;
+                default: pushed += f; break;
             }
         }
 
@@ -119,8 +166,11 @@ namespace UnityEngine
             AddForce((pos - (at - Vector3.up * upwardsModifier)).normalized * (force * k), mode);
         }
 
-        // Asleep while nearly still: half the squared speed under 0.005.
-        public bool IsSleeping() { return velocity.sqrMagnitude < 0.01f; }
-        public void WakeUp() { }
+        /// <summary>
+        /// Asleep when the last step found it nearly still (half the squared speed under 0.005)
+        /// and no force pushed it.
+        /// </summary>
+        public bool IsSleeping() { return asleep; }
+        public void WakeUp() { asleep = false; }
     }
 }
