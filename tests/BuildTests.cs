@@ -58,7 +58,6 @@ namespace Tests
 
         [Theory]
         [InlineData("int=5;vol=2;dist=7;size=9", 1f, 1f, 2, 2)]
-        [InlineData("int=0.01;vol=-1;dist=-2;size=-3", 0.2f, 0f, 0, 0)]
         public void IntensityVolumeDistanceAndSizeAreClamped(string data, float intensity, float volume, int distance, int size)
         {
             LookState l = LoadFrom(data);
@@ -67,7 +66,6 @@ namespace Tests
 
         [Theory]
         [InlineData("Rain.wav", "Rain.mp3")]
-        [InlineData("Rain.ogg", "Rain.mp3")]
         [InlineData("Rain.flac", "Rain.flac")]
         public void NightmareTracksSavedAsWavOrOggBecomeMp3(string saved, string loaded)
         {

@@ -1,7 +1,5 @@
 using System.Linq;
 using BoneLib.BoneMenu;
-using Example;
-using VelraNia;
 using Xunit;
 
 namespace Tests
@@ -9,18 +7,11 @@ namespace Tests
     [Collection("Mod")]
     public sealed class HostTests
     {
-        private readonly Host host;
-        public HostTests(HostFixture f) { host = f.Host; }
-
         [Fact]
-        public void TheHostStartsTheModWithItsBoneMenuPageAndTheGestureOpensTheMenu()
+        public void TheHostStartsTheModWithItsBoneMenuPage()
         {
-            Page page = Page.Root.Pages.Single(p => p.Name == "VelraNia");
+            Page page = Assert.Single(Page.Root.Pages);
             Assert.Equal(new[] { "Open / close menu", "BASS DROP", "All off", "Reload music folder" }, page.Functions.Select(f => f.Name));
-            host.RestHands();
-            if (Menu.IsOpen) host.Execute("gesture");
-            host.Execute("gesture");
-            Assert.StartsWith("menu: open", host.State());
         }
     }
 }

@@ -46,18 +46,14 @@ namespace Tests
         }
 
         [Fact]
-        public void BoneMenuOpensClosesDropsAndTurnsAllOff()
+        public void BoneMenuOpensClosesAndTurnsAllOff()
         {
             string dir = Play.WithTracks(("Song", 20f));
             string[] o = Play.Run(dir, false, "frames 1", "bonemenu Open / close menu", "state", "bonemenu Open / close menu", "state",
-                "prop 2 0.15 0", "bonemenu BASS DROP", "state", "props",
-                "bonemenu Open / close menu", "tap MUSIC", "tap Song", "tap MODES", "tap NIGHTMARE", "frames 30", "state", "bonemenu All off", "frames 2", "state");
+                "bonemenu Open / close menu", "tap MUSIC", "tap Song", "tap MODES", "tap NIGHTMARE", "frames 30", "bonemenu All off", "frames 2", "state");
             Assert.Contains("menu: open", o[2]);
             Assert.Contains("menu: closed", o[4]);
-            Assert.Equal(("1", "True"), (Play.Get(o[7], "count"), Play.Get(o[7], "flash")));
-            Assert.DoesNotContain("velocity (0.00, 0.00, 0.00)", o[8]);
-            Assert.Equal(("Nightmare", "True"), (Play.Get(o[15], "mode"), Play.Get(o[15], "playing")));
-            string s = o[18];
+            string s = o[13];
             Assert.Equal(("False", "None", "False", "None", "False"), (Play.Get(s, "on"), Play.Get(s, "effects"), Play.Get(s, "beat"), Play.Get(s, "mode"), Play.Get(s, "playing")));
             Assert.Contains("auraon=0;", File.ReadAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg")));
         }

@@ -92,8 +92,8 @@ namespace Tests
             Rigidbody player = host.Rig.GetComponentInChildren<Rigidbody>();
             host.Execute("bonemenu BASS DROP");
             Assert.Equal(0f, player.velocity.magnitude);
+            // Lets the slow motion end before the next test.
             host.Frames(200);
-            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]

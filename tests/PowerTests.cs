@@ -60,9 +60,15 @@ namespace Tests
                 float before = Health.curr_Health;
                 host.Execute("damage 5");
                 Assert.Equal((0, HealthMode.Normal, before - 5f), (Powers.StrengthIndex, Health.healthMode, Health.curr_Health));
+                // Even with a strength picked, a hit without the owner keeps its damage.
+                Powers.StrengthIndex = 4;
                 Assert.Equal(10f, host.Punch(10f));
             }
-            finally { Powers.Immortal = false; }
+            finally
+            {
+                Powers.Immortal = false;
+                Powers.StrengthIndex = 0;
+            }
         }
 
         [Fact]

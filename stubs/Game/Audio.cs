@@ -23,7 +23,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {

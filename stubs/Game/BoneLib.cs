@@ -26,24 +26,22 @@ namespace BoneLib.BoneMenu
 {
     public sealed class Page
     {
-        public static readonly Page Root = new Page("Root", Color.white);
-        public readonly string Name;
-        public readonly Color Color;
+        public static readonly Page Root = new Page();
         public readonly List<Page> Pages = new List<Page>();
         public readonly List<FunctionElement> Functions = new List<FunctionElement>();
 
-        private Page(string name, Color color) { Name = name; Color = color; }
+        private Page() { }
 
         public Page CreatePage(string name, Color color)
         {
-            var p = new Page(name, color);
+            var p = new Page();
             Pages.Add(p);
             return p;
         }
 
         public FunctionElement CreateFunction(string name, Color color, Action callback)
         {
-            var f = new FunctionElement(name, color, callback);
+            var f = new FunctionElement(name, callback);
             Functions.Add(f);
             return f;
         }
@@ -52,8 +50,7 @@ namespace BoneLib.BoneMenu
     public sealed class FunctionElement
     {
         public readonly string Name;
-        public readonly Color Color;
         public readonly Action Callback;
-        public FunctionElement(string name, Color color, Action callback) { Name = name; Color = color; Callback = callback; }
+        public FunctionElement(string name, Action callback) { Name = name; Callback = callback; }
     }
 }

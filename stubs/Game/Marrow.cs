@@ -40,7 +40,7 @@ namespace Il2CppSLZ.Marrow
     public class Player_Health : Health
     {
         public HealthMode healthMode;
-        public float curr_Health = 100f, max_Health = 100f;
+        public float curr_Health = 100f;
 
         public void TAKEDAMAGE(float damage)
         {
@@ -52,7 +52,7 @@ namespace Il2CppSLZ.Marrow
 
 namespace Il2CppSLZ.Marrow.Combat
 {
-    public enum AttackType { None, Blunt, Piercing, Slicing }
+    public enum AttackType { Blunt, Piercing }
 
     public class Attack
     {

@@ -32,7 +32,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
         public static Vector3 operator *(Vector3 a, float k) { return new Vector3(a.x * k, a.y * k, a.z * k); }
-        public static Vector3 operator *(float k, Vector3 a) { return a * k; }
         public static Vector3 operator /(Vector3 a, float k) { return new Vector3(a.x / k, a.y / k, a.z / k); }
 
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -184,11 +183,6 @@ namespace UnityEngine
                 case 4: return new Color(t, p, v);
                 default: return new Color(v, p, q);
             }
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00}, {3:0.00})", r, g, b, a);
         }
     }
 

@@ -49,9 +49,7 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public string Developer { get; }
-        public string Name { get; }
-        public MelonGameAttribute(string developer, string name) { Developer = developer; Name = name; }
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     public static class MelonLogger

@@ -7,14 +7,13 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Acceleration, Impulse, VelocityChange }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {
         public Vector3 point;
         public float distance;
-        public Collider collider;
     }
 
     public class Collider : Component
@@ -69,7 +68,7 @@ namespace UnityEngine
                 }
                 if (near > 0f && near <= far && (!found || near < hit.distance))
                 {
-                    hit = new RaycastHit { point = origin + d * near, distance = near, collider = box };
+                    hit = new RaycastHit { point = origin + d * near, distance = near };
                     found = true;
                 }
             }
@@ -146,7 +145,6 @@ namespace UnityEngine
             if (isKinematic) return;
             switch (mode)
             {
-                case ForceMode.Force: pushed += f * (Time.fixedDeltaTime / mass); break;
                 case ForceMode.Acceleration: pushed += f * Time.fixedDeltaTime; break;
                 case ForceMode.Impulse: pushed += f / mass; break;
                 default: pushed += f; break;

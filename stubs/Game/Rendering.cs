@@ -19,15 +19,15 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum LightType { Point }
+    public enum LightShadows { None }
+    public enum LineAlignment { View }
+    public enum LineTextureMode { Stretch }
+    public enum FogMode { Exponential, ExponentialSquared }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
     public enum ParticleSystemRenderMode { Billboard, Stretch }
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
     public enum HumanBodyBones
     {
         Hips, Spine, Chest, Head, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LeftFoot, RightFoot,
@@ -48,17 +48,14 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public readonly Shader shader;
-        public readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-        public readonly HashSet<string> keywords = new HashSet<string>();
         public int renderQueue;
         public Texture mainTexture;
         public Color color = Color.white;
-        public Material(Shader shader) { this.shader = shader; }
-        public void SetFloat(string n, float v) { properties[n] = v; }
-        public void SetColor(string n, Color v) { properties[n] = v; }
-        public void SetTexture(string n, Texture v) { properties[n] = v; }
-        public void EnableKeyword(string k) { keywords.Add(k); }
+        public Material(Shader shader) { }
+        public void SetFloat(string n, float v) { }
+        public void SetColor(string n, Color v) { }
+        public void SetTexture(string n, Texture v) { }
+        public void EnableKeyword(string k) { }
     }
 
     public class Texture : Object
@@ -84,7 +81,7 @@ namespace UnityEngine
         /// <summary>RGBA32 data must hold exactly four bytes a pixel.</summary>
         public void LoadRawTextureData(Il2CppStructArray<byte> data)
         {
-            if (data.Length != width * height * 4) throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
+            if (data.Length != width * height * 4) throw new ArgumentException("raw texture data of " + data.Length + " bytes does not fill " + width + " x " + height + " RGBA32 pixels");
             raw = data.ToArray();
             pixels = null;
         }
@@ -94,13 +91,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
-        public Rect rect;
-        public Vector4 border;
-
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            return new Sprite { texture = tex, rect = rect, border = border };
+            return new Sprite();
         }
 
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot, float pixelsPerUnit)
@@ -111,28 +104,22 @@ namespace UnityEngine
 
     public class AnimationCurve
     {
-        public readonly List<Vector2> keys = new List<Vector2>();
-        public int AddKey(float time, float value) { keys.Add(new Vector2(time, value)); return keys.Count - 1; }
+        public void AddKey(float time, float value) { }
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
-        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
+        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { }
     }
 
     public static class RenderSettings
@@ -219,8 +206,6 @@ namespace UnityEngine
         private MinMaxCurve startLifetime, startSpeed, startSize, gravityModifier, startRotation, size;
         private MinMaxGradient color;
 
-        public bool isPlaying { get; private set; }
-
         internal override void OnAdded() { gameObject.AddComponent<ParticleSystemRenderer>(); }
 
         public int particleCount
@@ -233,11 +218,10 @@ namespace UnityEngine
             for (int i = 0; i < count && particleCount < maxParticles; i++) deaths.Add(Time.time + p.startLifetime);
         }
 
-        public void Play() { isPlaying = true; }
+        public void Play() { }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
-            isPlaying = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) deaths.Clear();
         }
 
@@ -256,17 +240,14 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public float constantMin, constantMax, curveMultiplier;
-            public AnimationCurve curve;
-            public MinMaxCurve(float v) : this(v, v) { }
-            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 0f; curve = null; }
-            public MinMaxCurve(float multiplier, AnimationCurve c) { constantMin = constantMax = 0f; curveMultiplier = multiplier; curve = c; }
+            public MinMaxCurve(float v) { }
+            public MinMaxCurve(float min, float max) { }
+            public MinMaxCurve(float multiplier, AnimationCurve c) { }
         }
 
         public struct MinMaxGradient
         {
-            public Gradient gradient;
-            public MinMaxGradient(Gradient g) { gradient = g; }
+            public MinMaxGradient(Gradient g) { }
         }
 
         // The modules are views: what is set on them is set on their system.
@@ -322,7 +303,7 @@ namespace UnityEngine.UI
 
     public sealed class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced, Tiled }
         public Sprite sprite;
         public Type type;
         public float pixelsPerUnitMultiplier = 1f;

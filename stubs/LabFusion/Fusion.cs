@@ -17,7 +17,6 @@ namespace LabFusion.Network.Serialization
 {
     public interface INetSerializable
     {
-        int? GetSize();
         void Serialize(INetSerializer serializer);
     }
 
