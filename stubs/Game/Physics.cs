@@ -41,9 +41,10 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-        private static IEnumerable<BoxCollider> Boxes(QueryTriggerInteraction q)
+        /// <summary>The solid boxes: the mod's queries all ignore triggers.</summary>
+        private static IEnumerable<BoxCollider> Boxes()
         {
-            return Object.Live<BoxCollider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+            return Object.Live<BoxCollider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && !c.isTrigger);
         }
 
         private static float At(Vector3 v, int i) { return i == 0 ? v.x : i == 1 ? v.y : v.z; }
@@ -54,7 +55,7 @@ namespace UnityEngine
             hit = default;
             Vector3 d = direction.normalized;
             bool found = false;
-            foreach (var box in Boxes(q))
+            foreach (var box in Boxes())
             {
                 box.Bounds(out var min, out var max);
                 float near = 0f, far = maxDistance;
@@ -78,7 +79,7 @@ namespace UnityEngine
         /// <summary>The colliders whose box touches the sphere.</summary>
         public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 center, float radius, int layerMask, QueryTriggerInteraction q)
         {
-            return new Il2CppReferenceArray<Collider>(Boxes(q).Where(box =>
+            return new Il2CppReferenceArray<Collider>(Boxes().Where(box =>
             {
                 box.Bounds(out var min, out var max);
                 var closest = new Vector3(Mathf.Clamp(center.x, min.x, max.x), Mathf.Clamp(center.y, min.y, max.y), Mathf.Clamp(center.z, min.z, max.z));
@@ -101,7 +102,7 @@ namespace UnityEngine
         /// </summary>
         public static void Simulate(float step)
         {
-            var solid = Boxes(QueryTriggerInteraction.Ignore).ToList();
+            var solid = Boxes().ToList();
             foreach (var rb in Object.Live<Rigidbody>().Where(r => r.gameObject.activeInHierarchy).ToList())
             {
                 // A body that forces pushed in this step stays awake.

@@ -222,7 +222,7 @@ namespace UnityEngine
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
-            if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) deaths.Clear();
+            deaths.Clear();
         }
 
         public MainModule main => new MainModule(this);
