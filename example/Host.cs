@@ -443,9 +443,10 @@ namespace Example
             sb.Append($"size: size={Powers.SizeNames[Powers.SizeIndex]} override={(Fusion ? Lobby.HeightOverride() : "none")} error={Powers.SizeError}\n");
             sb.Append($"health: {F(health.curr_Health)} mode={health.healthMode}\n");
             sb.Append($"haptics: left={leftController.haptor.Taps} right={rightController.haptor.Taps}\n");
-            GameObject menuRoot = Find("Cymetor_Menu");
-            AudioSource sfx = menuRoot == null ? null : menuRoot.GetComponent<AudioSource>();
-            sb.Append("sound: ").Append(sfx != null && sfx.lastOneShot != null ? sfx.lastOneShot.name : "none").Append('\n');
+            GameObject menuSfx = Find("Cymetor_MenuSfx");
+            AudioSource sfx = menuSfx == null ? null : menuSfx.GetComponent<AudioSource>();
+            // Unity stops a source's sound when its object is deactivated, so that one-shot is not heard.
+            sb.Append("sound: ").Append(sfx != null && sfx.lastOneShot != null && sfx.gameObject.activeInHierarchy ? sfx.lastOneShot.name : "none").Append('\n');
             return sb.ToString();
         }
 

@@ -31,8 +31,8 @@ namespace VelraNia
             headset = headsetT.position;
             fwd = Vector3.ProjectOnPlane(headsetT.forward, Vector3.up);
             // When looking straight up or down, forward has no horizontal part, so the headset's
-            // up vector is used instead.
-            if (fwd.sqrMagnitude < 0.0001f) fwd = Vector3.ProjectOnPlane(headsetT.up, Vector3.up);
+            // up vector is used instead. Looking up, it points behind the face, so it is negated.
+            if (fwd.sqrMagnitude < 0.0001f) fwd = Vector3.ProjectOnPlane(headsetT.forward.y > 0f ? -headsetT.up : headsetT.up, Vector3.up);
             fwd.Normalize();
             // In Unity's left-handed frame, Cross(up, forward) points to the player's right.
             right = Vector3.Cross(Vector3.up, fwd);

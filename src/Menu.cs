@@ -307,7 +307,9 @@ namespace VelraNia
             // Tick resets this every frame during the pop-in.
             root.transform.localScale = Vector3.one * Scale;
 
-            sfx = root.AddComponent<AudioSource>();
+            // On its own object: deactivating root on Close would cut the close sound off.
+            sfx = new GameObject("Cymetor_MenuSfx").AddComponent<AudioSource>();
+            Object.DontDestroyOnLoad(sfx.gameObject);
             sfx.spatialBlend = 0f;
             sfx.playOnAwake = false;
 
