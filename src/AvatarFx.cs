@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
-using TMP = Il2CppTMPro;
 
 
 namespace VelraNia
@@ -87,10 +86,10 @@ namespace VelraNia
                 nameTag = ng.AddComponent<TextMeshPro>();
                 nameTag.font = Assets.Font;
                 nameTag.fontSize = 1.1f;
-                nameTag.alignment = TMP.TextAlignmentOptions.Center;
+                nameTag.alignment = TextAlignmentOptions.Center;
                 nameTag.enableWordWrapping = false;
                 nameTag.rectTransform.sizeDelta = new Vector2(3, 0.5f);
-                nameTag.fontStyle = TMP.FontStyles.Bold;
+                nameTag.fontStyle = FontStyles.Bold;
                 ng.SetActive(false);
             }
 

@@ -39,7 +39,7 @@ namespace VelraNia
 
             // The Animator lookup runs at most once per second, or at once if the cached native
             // object was destroyed. A destroyed one equals null, so the reference is tested.
-            if (Time.unscaledTime > nextLookup || (anim is not null && ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)anim).WasCollected))
+            if (Time.unscaledTime > nextLookup || (anim is not null && anim.WasCollected))
             {
                 nextLookup = Time.unscaledTime + 1f;
                 try

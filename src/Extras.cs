@@ -273,7 +273,7 @@ namespace VelraNia
                     Physics.OverlapSphere(p.chest, 18f, ~0, QueryTriggerInteraction.Ignore);
                 // One rigidbody can own several colliders. Deduplicating by native pointer keeps
                 // FixedTick from pushing it more than once.
-                var seen = new System.Collections.Generic.HashSet<IntPtr>();
+                var seen = new HashSet<IntPtr>();
                 foreach (var c in hits)
                 {
                     Rigidbody rb = c.attachedRigidbody;
@@ -477,7 +477,7 @@ namespace VelraNia
             foreach (var t in Tracks)
             {
                 // Clips are matched by native pointer.
-                if (t.Clip != null && (IntPtr)t.Clip.Pointer == (IntPtr)clip.Pointer)
+                if (t.Clip != null && t.Clip.Pointer == clip.Pointer)
                 {
                     float bpm = t.Bpm > 0 ? t.Bpm : 120f;
                     // At 120 BPM, time 2.0 s gives beat 4, phase 0, downbeat, so the result is 1.
@@ -595,7 +595,7 @@ namespace VelraNia
             }
 
             // Stopping before the clip swap keeps the old clip's position from carrying over.
-            if (src.clip == null || (IntPtr)src.clip.Pointer != (IntPtr)clip.Pointer)
+            if (src.clip == null || src.clip.Pointer != clip.Pointer)
             {
                 src.Stop();
                 src.clip = clip;

@@ -539,7 +539,7 @@ namespace VelraNia
             Section(c, "SHOW ON", 0f, 340f);
             // The option index is cast straight to AuraParts, so the labels must follow the enum's
             // order 0, 1, 2.
-            Seg(c, 0f, 366f, 400f, new[] { "HANDS", "FEET", "FULL BODY" }, (byte)L.Parts, (i) => { L.Parts = (AuraParts)(byte)i; Changed(); });
+            Seg(c, 0f, 366f, 400f, new[] { "HANDS", "FEET", "FULL BODY" }, (byte)L.Parts, (i) => { L.Parts = (AuraParts)i; Changed(); });
             Toggle(c, 412f, 340f, 360f, 82f, "Pulse to the beat", "Reacts to your boombox", L.BeatPulse, () => { L.BeatPulse = !L.BeatPulse; Changed(); });
 
             Toggle(c, 0f, 436f, 772f, 66f, "Aura on", "Everyone with VelraNia sees it", L.AuraOn, () => { L.AuraOn = !L.AuraOn; Changed(); });

@@ -147,11 +147,11 @@ namespace VelraNia
                 // Unknown keys are ignored.
                 switch (k)
                 {
-                    case "aura": l.Aura = (AuraType)(byte)int.Parse(v); break;
+                    case "aura": l.Aura = (AuraType)int.Parse(v); break;
                     case "auraon": l.AuraOn = (v == "1"); break;
                     case "color": l.ColorIndex = byte.Parse(v); break;
                     case "int": l.Intensity = Mathf.Clamp(PF(v), 0.2f, 1f); break;
-                    case "parts": l.Parts = (AuraParts)(byte)int.Parse(v); break;
+                    case "parts": l.Parts = (AuraParts)int.Parse(v); break;
                     case "beat": l.BeatPulse = (v == "1"); break;
                     case "fx": l.Effects = (Fx)int.Parse(v); break;
                     // An empty name keeps the current one.
