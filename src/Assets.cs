@@ -152,22 +152,22 @@ namespace VelraNia
                 Atlas.LoadRawTextureData(new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(raw));
                 Atlas.Apply(false, false);
                 Atlas.hideFlags = HideFlags.DontSave;
-                Logo = ax(0, 0, 256, 256);
-                Wordmark = ax(256, 0, 560, 128);
-                Chamfer = ax(256, 128, 64, 64, 20f); ChamferLine = ax(320, 128, 64, 64, 20f);
-                Circle = ax(384, 128, 64, 64); Grid = ax(448, 128, 64, 64); Stripes = ax(512, 128, 64, 64);
-                Glow = ax(576, 128, 64, 64); Bracket = ax(640, 128, 64, 64);
-                ChamferOne = ax(704, 128, 64, 64, 16f); ChamferOneLine = ax(768, 128, 64, 64, 16f);
+                Logo = AtlasSprite(0, 0, 256, 256);
+                Wordmark = AtlasSprite(256, 0, 560, 128);
+                Chamfer = AtlasSprite(256, 128, 64, 64, 20f); ChamferLine = AtlasSprite(320, 128, 64, 64, 20f);
+                Circle = AtlasSprite(384, 128, 64, 64); Grid = AtlasSprite(448, 128, 64, 64); Stripes = AtlasSprite(512, 128, 64, 64);
+                Glow = AtlasSprite(576, 128, 64, 64); Bracket = AtlasSprite(640, 128, 64, 64);
+                ChamferOne = AtlasSprite(704, 128, 64, 64, 16f); ChamferOneLine = AtlasSprite(768, 128, 64, 64, 16f);
                 // Icons sit in one row at y 256, 64 px apart, so the 16 names fill 1024 px
                 // exactly. The array order fixes each icon's cell.
-                for (int i = 0; i < IconNames.Length; i++) Icons[IconNames[i]] = ax(i * 64, 256, 64, 64);
+                for (int i = 0; i < IconNames.Length; i++) Icons[IconNames[i]] = AtlasSprite(i * 64, 256, 64, 64);
                 CircleSprite = Circle;
             }
             catch (System.Exception e) { MelonLogger.Warning("Atlas: " + e.Message); }
         }
 
         // sprite from the atlas at pixel coords (x,y,w,h — y from top)
-        internal static Sprite ax(int x, int y, int w, int h, float border = 0)
+        internal static Sprite AtlasSprite(int x, int y, int w, int h, float border = 0)
         {
             // Callers give y from the top, but Rect counts from the bottom. For example, Logo at y
             // 0 with h 256 becomes rect y 256.
@@ -295,8 +295,8 @@ namespace VelraNia
                     a = Mathf.Pow(a, 1.4f) * vfade * (0.6f + 0.6f * edgeN);
                     // hot core near the bottom-center
                     float core = Mathf.Pow(a, 3f) * Mathf.Clamp01(1f - vv * 1.6f);
-                    float g = 1f, b = 1f - 0.1f * (1f - core);
-                    px[y * s + x] = new Color(g, b, 1f, Mathf.Clamp01(a));
+                    float r = 1f, g = 1f - 0.1f * (1f - core);
+                    px[y * s + x] = new Color(r, g, 1f, Mathf.Clamp01(a));
                 }
             Apply(t, px);
             return t;

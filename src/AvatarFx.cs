@@ -27,7 +27,7 @@ namespace VelraNia
         /// </summary>
         private Color trailColor = new Color(-1, 0, 0);
         private Vector3 lastL, lastR;
-        private float acc1, acc2, acc3, acc4, acc5;
+        private float arcGlowAcc, flameAcc, smokeAcc, moteAcc, ringAcc;
         private float envelope;
         public float Pulse;
         public string LoadedTrack = "";
@@ -239,10 +239,10 @@ namespace VelraNia
                 // Accumulates fractional emissions across frames and keeps the remainder. The rate
                 // per second is 10*k*quality*anchors; with k 1, quality 1 and 11 anchors that is
                 // 110, about 1.2 per frame at 90 fps.
-                acc1 += dt * 10f * k * quality * anchors.Count;
-                while (acc1 >= 1)
+                arcGlowAcc += dt * 10f * k * quality * anchors.Count;
+                while (arcGlowAcc >= 1)
                 {
-                    acc1 -= 1;
+                    arcGlowAcc -= 1;
                     var pos = anchors[UnityEngine.Random.Range(0, anchors.Count)];
                     Emit(psGlow, pos + UnityEngine.Random.insideUnitSphere * 0.05f,
                         Vector3.zero, UnityEngine.Random.Range(0.15f, 0.3f) * p.scale, 0.12f, WithA(c, 0.35f));
@@ -252,10 +252,10 @@ namespace VelraNia
             // flames
             if (emitFlame)
             {
-                acc2 += dt * 55f * k * quality * anchors.Count;
-                while (acc2 >= 1)
+                flameAcc += dt * 55f * k * quality * anchors.Count;
+                while (flameAcc >= 1)
                 {
-                    acc2 -= 1;
+                    flameAcc -= 1;
                     var pos = anchors[UnityEngine.Random.Range(0, anchors.Count)];
                     {
                         pos = pos + UnityEngine.Random.insideUnitSphere * 0.045f * p.scale;
@@ -275,12 +275,12 @@ namespace VelraNia
             // void smoke
             if (emitSmoke)
             {
-                acc3 += dt * 22f * k * quality * anchors.Count;
+                smokeAcc += dt * 22f * k * quality * anchors.Count;
                 // Near-black smoke tinted 22% toward the aura colour.
                 var dark = Color.Lerp(new Color(0.02f, 0.01f, 0.03f), c, 0.22f);
-                while (acc3 >= 1)
+                while (smokeAcc >= 1)
                 {
-                    acc3 -= 1;
+                    smokeAcc -= 1;
                     var pos = anchors[UnityEngine.Random.Range(0, anchors.Count)];
                     // Smoke drifts up and trails behind the body's forward direction.
                     Emit(psSmoke, pos + UnityEngine.Random.insideUnitSphere * 0.08f * p.scale,
@@ -295,14 +295,14 @@ namespace VelraNia
             // particles rising from the feet
             if (emitMotes)
             {
-                acc4 += dt * 40f * k * quality;
+                moteAcc += dt * 40f * k * quality;
                 var ft = (p.lFoot + p.rFoot) * 0.5f;
                 // At least 0.5 tall, so motes still spread out when the head is near or below the
                 // feet.
                 float rise = Mathf.Max(0.5f, p.head.y - ft.y);
-                while (acc4 >= 1)
+                while (moteAcc >= 1)
                 {
-                    acc4 -= 1;
+                    moteAcc -= 1;
                     // The circle's x and y become the ground-plane x and z.
                     var off = UnityEngine.Random.insideUnitCircle * 0.45f * p.scale;
                     var pos = ft + new Vector3(off.x, UnityEngine.Random.Range(0, rise), off.y);
@@ -333,10 +333,10 @@ namespace VelraNia
                 ring.widthMultiplier = 0.014f * p.scale * (0.7f + k * 0.6f);
                 ring.startColor = ring.endColor = WithA(Color.Lerp(c, Color.white, 0.2f), 1f);
 
-                acc5 += dt * 25f * k * quality;
-                while (acc5 >= 1)
+                ringAcc += dt * 25f * k * quality;
+                while (ringAcc >= 1)
                 {
-                    acc5 -= 1;
+                    ringAcc -= 1;
                     float a = UnityEngine.Random.value * Mathf.PI * 2f;
                     Emit(psGlow, origin + new Vector3(Mathf.Cos(a) * R, 0f, Mathf.Sin(a) * R),
                         Vector3.up * UnityEngine.Random.Range(0.05f, 0.25f), 0.025f * p.scale,
@@ -360,10 +360,7 @@ namespace VelraNia
             TickEffects(look, p, c, k, dt, quality, viewerPos);
         }
 
-        /// <summary>
-        /// perf receives the combined quality factor, not the raw Performance factor.
-        /// </summary>
-        private void TickEffects(LookState look, BodyPose p, Color c, float k, float dt, float perf, Vector3 viewer)
+        private void TickEffects(LookState look, BodyPose p, Color c, float k, float dt, float quality, Vector3 viewer)
         {
             var fx = look.Effects;
 
@@ -390,16 +387,16 @@ namespace VelraNia
             {
                 float vl = (p.lTip - lastL).magnitude / dt;
                 float vr = (p.rTip - lastR).magnitude / dt;
-                if (vl > 2.2f) EmitSparks(p.lTip, c, Mathf.Min(6, (int)vl), perf);
-                if (vr > 2.2f) EmitSparks(p.rTip, c, Mathf.Min(6, (int)vr), perf);
+                if (vl > 2.2f) EmitSparks(p.lTip, c, Mathf.Min(6, (int)vl), quality);
+                if (vr > 2.2f) EmitSparks(p.rTip, c, Mathf.Min(6, (int)vr), quality);
             }
             // Last positions are updated even while sparks are off, so turning them on doesn't
             // measure a jump from a stale position.
             lastL = p.lTip; lastR = p.rTip;
 
-            bool halo_ = (fx & Fx.Halo) != 0;
-            halo.enabled = halo_;
-            if (halo_)
+            bool showHalo = (fx & Fx.Halo) != 0;
+            halo.enabled = showHalo;
+            if (showHalo)
             {
                 var center = p.head + Vector3.up * 0.24f * p.scale;
                 float R = 0.115f * p.scale;
@@ -417,13 +414,13 @@ namespace VelraNia
             }
 
             // wings: 5 segments per side off the upper back
-            bool wings_ = (fx & Fx.Wings) != 0;
+            bool showWings = (fx & Fx.Wings) != 0;
             float flutter = Mathf.Sin(Time.time * 1.8f) * 0.06f + Pulse * 0.05f;
             for (int i = 0; i < wings.Length; i++)
             {
                 var lr = wings[i];
-                lr.enabled = wings_;
-                if (!wings_) continue;
+                lr.enabled = showWings;
+                if (!showWings) continue;
                 // Indices 0-4 are the left wing and 5-9 the right, which relies on wings holding
                 // exactly 10 lines.
                 int side = i < 5 ? -1 : 1;
@@ -444,7 +441,7 @@ namespace VelraNia
                 lr.endColor = WithA(c, 0.25f);
 
                 // A per-segment chance each frame, so tip glow grows with frame rate.
-                if (UnityEngine.Random.value < 0.12f * perf)
+                if (UnityEngine.Random.value < 0.12f * quality)
                     Emit(psGlow, root + span, Vector3.down * 0.15f + UnityEngine.Random.insideUnitSphere * 0.05f,
                         0.02f * p.scale, 0.8f, WithA(c, 1f));
             }
@@ -531,10 +528,10 @@ namespace VelraNia
             return anchors[ai] + a.offB;
         }
 
-        private void EmitSparks(Vector3 pos, Color c, int n, float perf)
+        private void EmitSparks(Vector3 pos, Color c, int n, float quality)
         {
-            // At least one spark is always emitted, even when n*perf rounds to zero.
-            n = Mathf.Max(1, Mathf.RoundToInt(n * perf));
+            // At least one spark is always emitted, even when n*quality rounds to zero.
+            n = Mathf.Max(1, Mathf.RoundToInt(n * quality));
             for (int i = 0; i < n; i++)
                 Emit(psSpark, pos, UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(0.8f, 2.6f),
                     UnityEngine.Random.Range(0.006f, 0.014f), UnityEngine.Random.Range(0.15f, 0.4f),

@@ -15,7 +15,7 @@ namespace VelraNia
         /// One running drop. t is in unscaled seconds and local marks whether physics and slow
         /// motion apply.
         /// </summary>
-        private class Fx
+        private class Effect
         {
             public Vector3 center;
             public Color color;
@@ -25,7 +25,7 @@ namespace VelraNia
         /// <summary>
         /// Holds at most one entry. Play clears it, so a new drop replaces the one still running.
         /// </summary>
-        private static readonly List<Fx> active = new List<Fx>();
+        private static readonly List<Effect> active = new List<Effect>();
         private static float slowUntil = -1f;
         private static float savedScale = 1f;
 
@@ -107,7 +107,7 @@ namespace VelraNia
         {
             Build();
             active.Clear();
-            active.Add(new Fx { center = center, color = c, t = 0f, local = local });
+            active.Add(new Effect { center = center, color = c, t = 0f, local = local });
             // bolt targets, fixed when fired so they don't jump about
             boltSeeds.Clear();
             for (int i = 0; i < bolts.Length; i++)
@@ -228,7 +228,7 @@ namespace VelraNia
                     float u = (float)i / (n - 1);
                     Vector3 p = Vector3.Lerp(start, seed.target, u);
                     if (i > 0 && i < n - 1)
-                        p += new Vector3((float)rnd.NextDouble() - 0.5f, 0f, (float)rnd.NextDouble() - 0.5f) * Duration * Mathf.Sin(u * Mathf.PI);
+                        p += new Vector3((float)rnd.NextDouble() - 0.5f, 0f, (float)rnd.NextDouble() - 0.5f) * 1.6f * Mathf.Sin(u * Mathf.PI);
                     lr.SetPosition(i, p);
                 }
                 lr.widthMultiplier = 0.09f * (1f - age / 0.45f) + 0.02f;

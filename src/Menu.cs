@@ -1047,7 +1047,7 @@ namespace VelraNia
         /// <summary>
         /// The order here is the order of the aura grid, and an empty badge draws no tag.
         /// </summary>
-        private static readonly (AuraType a, string d, string badge)[] AuraList =
+        private static readonly (AuraType type, string desc, string badge)[] AuraList =
         {
             (AuraType.Lightning, "Arcs crawl over your body", "HOT"),
             (AuraType.Flames, "Fire from hands and feet", "NEW"),
