@@ -265,7 +265,7 @@ namespace VelraNia
                 float core = Mathf.Pow(Mathf.Clamp01(1f - v * 2.2f), 2f);
                 float halo = Mathf.Pow(Mathf.Clamp01(1f - v), 2.5f) * 0.55f;
                 float a = Mathf.Clamp01(core + halo);
-                var col = Color.Lerp(new Color(1, 1, 1, a), new Color(1, 1, 1, a), core);
+                var col = new Color(1, 1, 1, a);
                 for (int x = 0; x < w; x++) px[y * w + x] = col;
             }
             Apply(t, px);

@@ -257,18 +257,16 @@ namespace VelraNia
                 {
                     flameAcc -= 1;
                     var pos = anchors[UnityEngine.Random.Range(0, anchors.Count)];
-                    {
-                        pos = pos + UnityEngine.Random.insideUnitSphere * 0.045f * p.scale;
-                        var vel = Vector3.up * UnityEngine.Random.Range(0.5f, 1.1f) * p.scale
-                            + UnityEngine.Random.insideUnitSphere * 0.15f;
-                        float s = UnityEngine.Random.Range(0.07f, 0.16f) * p.scale * (0.8f + look.Intensity * 0.4f);
-                        Emit(psFlame, pos, vel, s, UnityEngine.Random.Range(0.35f, 0.6f),
-                            WithA(c, UnityEngine.Random.Range(0.6f, 0.9f)));
-                        if (UnityEngine.Random.value < 0.55f)
-                            Emit(psFlameCore, pos, vel * 0.8f, UnityEngine.Random.Range(0.04f, 0.08f) * p.scale, UnityEngine.Random.Range(0.2f, 0.35f),
-                                WithA(Color.Lerp(c, Color.white, 0.65f), 0.9f));
-                        if (UnityEngine.Random.value < 0.05f) EmitSparks(pos, c, 1, quality);
-                    }
+                    pos = pos + UnityEngine.Random.insideUnitSphere * 0.045f * p.scale;
+                    var vel = Vector3.up * UnityEngine.Random.Range(0.5f, 1.1f) * p.scale
+                        + UnityEngine.Random.insideUnitSphere * 0.15f;
+                    float s = UnityEngine.Random.Range(0.07f, 0.16f) * p.scale * (0.8f + look.Intensity * 0.4f);
+                    Emit(psFlame, pos, vel, s, UnityEngine.Random.Range(0.35f, 0.6f),
+                        WithA(c, UnityEngine.Random.Range(0.6f, 0.9f)));
+                    if (UnityEngine.Random.value < 0.55f)
+                        Emit(psFlameCore, pos, vel * 0.8f, UnityEngine.Random.Range(0.04f, 0.08f) * p.scale, UnityEngine.Random.Range(0.2f, 0.35f),
+                            WithA(Color.Lerp(c, Color.white, 0.65f), 0.9f));
+                    if (UnityEngine.Random.value < 0.05f) EmitSparks(pos, c, 1, quality);
                 }
             }
 

@@ -19,7 +19,6 @@ namespace VelraNia
         public float scale = 1f;
         public bool valid;
         Animator anim;
-        IntPtr animAvatarPtr = IntPtr.Zero;
         float nextLookup;
 
         public void Update(RigManager rm, Transform headsetT, Transform lHandT, Transform rHandT)

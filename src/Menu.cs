@@ -463,7 +463,6 @@ namespace VelraNia
         private static void PageOverview(RectTransform c)
         {
             var L = Core.Look;
-            var nt = Music.CurrentTrack;
 
             // Palette.Colors, SizeNames and StrengthNames are indexed directly by the stored
             // indices, which must stay in range.
@@ -793,7 +792,7 @@ namespace VelraNia
             if (on) { b.baseCol = Tint(K, 0.12f); b.bg.color = b.baseCol; }
             // Without a hint the label fills the card's height. The right 110 units are kept for
             // the switch.
-            var t = Txt(b.rt, label, 18, hint != null ? 10 : 0, w - 110f, hint != null ? 28f : h, 16f, TxtC, TextAlignmentOptions.Left, true);
+            Txt(b.rt, label, 18, hint != null ? 10 : 0, w - 110f, hint != null ? 28f : h, 16f, TxtC, TextAlignmentOptions.Left, true);
             if (hint != null) { var th = Txt(b.rt, hint, 18, 38, w - 110f, h - 44f, 12f, Sub, TextAlignmentOptions.Left); th.enableWordWrapping = true; }
             // switch
             var track = Img(b.rt, w - 84f, h / 2f - 14f, 64f, 28f, on ? K : Panel2, Assets.ChamferOne, 4f);
@@ -804,7 +803,7 @@ namespace VelraNia
         private static void Tile(RectTransform p, float x, float y, float w, string icon, string label, bool on, Color col, System.Action act)
         {
             var b = Button(p, x, y, w, 80f, act, on ? Tint(col, 0.18f) : Panel, Assets.ChamferOne, 2.4f);
-            var f = Img(b.rt, 0, 0, w, 80f, on ? col : Line, Assets.ChamferOneLine, 2.4f);
+            Img(b.rt, 0, 0, w, 80f, on ? col : Line, Assets.ChamferOneLine, 2.4f);
             Img(b.rt, 16, 14, 26, 26, on ? col : Sub, Icon(icon), 0);
             var t = Txt(b.rt, label.ToUpperInvariant(), 16, 46, w - 24f, 24f, 14f, on ? TxtC : Palette.Hex("#C9C3DB", 1f), TextAlignmentOptions.Left, true);
             t.characterSpacing = 2f;
