@@ -685,11 +685,11 @@ namespace VelraNia
             // built for them.
             if (!Powers.IsOwner)
             {
-                var lock_ = Img(c, 0, 198, 772f, 120f, Panel, Assets.ChamferOne, 2.4f);
-                Img(lock_.rectTransform, 24, 36, 48f, 48f, Dim, Icon("power"), 0);
-                var lt = Txt(lock_.rectTransform, "LOCKED", 92, 28, 500, 30, 20f, TxtC, TextAlignmentOptions.Left, true);
+                var lockBox = Img(c, 0, 198, 772f, 120f, Panel, Assets.ChamferOne, 2.4f);
+                Img(lockBox.rectTransform, 24, 36, 48f, 48f, Dim, Icon("power"), 0);
+                var lt = Txt(lockBox.rectTransform, "LOCKED", 92, 28, 500, 30, 20f, TxtC, TextAlignmentOptions.Left, true);
                 lt.characterSpacing = 6f;
-                Txt(lock_.rectTransform, "Immortality and Strength are owner-only for now.", 92, 62, 600f, 24f, 14f, Sub, TextAlignmentOptions.Left);
+                Txt(lockBox.rectTransform, "Immortality and Strength are owner-only for now.", 92, 62, 600f, 24f, 14f, Sub, TextAlignmentOptions.Left);
                 return;
             }
 
