@@ -2,7 +2,6 @@ using MelonLoader;
 using HarmonyLib;
 using UnityEngine;
 using Il2CppSLZ.Marrow;
-using System;
 using System.IO.Compression;
 
 namespace VelraNia
